@@ -1,0 +1,10 @@
+namespace System.Windows.Threading
+{
+    public enum VDispatcherPriority
+    {
+        ContextIdle,
+        Background,
+        Normal,
+        Send
+    }
+}

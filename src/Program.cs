@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Alsaren.Infrastructure;
+using Alsaren.Infrastructure.Interfaces;
+using Alsaren.Services.SystemServices;
+using UtilityService;
+
+namespace Alsaren
+{
+    /// <summary>
+    /// The start: boots the services, then runs until standard input closes or Ctrl+C.
+    /// </summary>
+    public static class Program
+    {
+        private static readonly List<object> Started = new List<object>();
+
+        public static void Main(string[] args)
+        {
+            Boot();
+            var stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
+            new Thread(() =>
+            {
+                while (Console.In.ReadLine() != null)
+                {
+                }
+
+                stop.Set();
+            }) { IsBackground = true }.Start();
+            stop.WaitOne();
+            Shutdown();
+        }
+
+        /// <summary>
+        /// Creates and registers the services in dependency order, then calls PostInitialize on
+        /// each in the same order.
+        /// </summary>
+        public static void Boot()
+        {
+            Logger.ForceWriteLine("Booting, data folder {0}", ResourceManager.DataFolder);
+            var manager = ServiceManager.Instance;
+
+            var settings = new SystemSettingManager();
+            Register<ISystemSettingManager>(settings);
+            Register<IVCloudSettingManager>(settings);
+            Register<ITaskManager>(new TaskManager("Main", ThreadPriority.Normal));
+
+            foreach (var service in Started)
+            {
+                (service as IPostInitialize)?.PostInitialize();
+            }
+
+            Logger.ForceWriteLine("Boot finished");
+        }
+
+        public static void Shutdown()
+        {
+            Logger.ForceWriteLine("Shutting down");
+            foreach (var service in Started)
+            {
+                (service as IDisposable)?.Dispose();
+            }
+        }
+
+        private static void Register<T>(T service) where T : class
+        {
+            ServiceManager.Instance.Register(service);
+            if (!Started.Contains(service))
+            {
+                Started.Add(service);
+            }
+        }
+    }
+}
