@@ -3,7 +3,13 @@ using System.Collections.Generic;
 using System.Threading;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Interfaces;
+using Alsaren.Infrastructure.Media;
+using Alsaren.Models.Base;
+using Alsaren.Models.IO.Storage;
+using Alsaren.Models.IO.Storage.Vid;
 using Alsaren.Services.SystemServices;
+using Alsaren.Stubs.Renderer;
+using Alsaren.Stubs.Scanner;
 using UtilityService;
 
 namespace Alsaren
@@ -49,6 +55,22 @@ namespace Alsaren
             Register<ISystemSettingManager>(settings);
             Register<IVCloudSettingManager>(settings);
             Register<ITaskManager>(new TaskManager("Main", ThreadPriority.Normal));
+
+            // The scanner's engine and the renderer (stand-ins), and the vid storage with the
+            // capture sources and replay controller the host screens give it.
+            var probeManager = ProbeManager.CreateDefault();
+            Register<IProbeManager>(probeManager);
+            Register<IDisplayManager>(new DisplayManager());
+            var mainWindow = new ScanImageContainer("Main", probeManager);
+            var replayController = new ReplayController(probeManager);
+            Register<IVidStorage>(new VidStorage
+            {
+                CaptureSource = mainWindow,
+                RelayoutedCaptureSource = mainWindow,
+                ResultsCaptureSource = new ResultsWindow(),
+                ReplayController = replayController,
+                StoreTimeLine = ResourceManager.GetValue("Storage", "StoreTimeLine", 4.0)
+            });
 
             foreach (var service in Started)
             {

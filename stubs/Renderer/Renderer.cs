@@ -1,0 +1,199 @@
+// Stand-in for the renderer: the main and replay windows as capture sources, the replay
+// controller, the results window and the display manager. A window draws the scan image it shows,
+// with the cine frame on screen.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Threading;
+using Alsaren.Infrastructure.Media;
+using Alsaren.Models.Base;
+using Alsaren.Models.Base.ImageStorage;
+using Alsaren.Models.IO;
+using Alsaren.Stubs.Scanner;
+
+namespace Alsaren.Stubs.Renderer
+{
+    public class NativeBitmap : INativeBitmap
+    {
+        public NativeBitmap(Bitmap bitmap)
+        {
+            Bitmap = bitmap;
+        }
+
+        public Bitmap Bitmap { get; }
+    }
+
+    public class BitmapImage : IBitmap
+    {
+        public BitmapImage(Bitmap bitmap)
+        {
+            Bitmap = bitmap;
+        }
+
+        public Bitmap Bitmap { get; }
+
+        public void Dispose()
+        {
+            Bitmap.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A window showing a probe manager's live visual. A window that is not shown captures nothing.
+    /// </summary>
+    public class ScanImageContainer : IScanImageContainer
+    {
+        private readonly string _title;
+        private readonly IProbeManager _probeManager;
+
+        public ScanImageContainer(string title, IProbeManager probeManager)
+        {
+            _title = title;
+            _probeManager = probeManager;
+        }
+
+        public bool Shown { get; set; } = true;
+
+        public bool Active { get; set; }
+
+        public int OpenSessions { get; private set; }
+
+        public IDisposable StartCaptureSession()
+        {
+            OpenSessions++;
+            return new Scope(() => OpenSessions--);
+        }
+
+        public IDisposable CoerciveCaptureRegion(D3D9CaptureRegion region)
+        {
+            return new Scope(() => { });
+        }
+
+        public INativeBitmap Capture(D3D9CaptureRegion region)
+        {
+            return Shown ? new NativeBitmap(Draw()) : null;
+        }
+
+        public Bitmap Draw()
+        {
+            var visual = _probeManager.ScanImage.LiveVisual;
+            var timestamp = (visual?.CinePlayer as CinePlayer)?.CurrentTimestamp ?? 0;
+            var bitmap = new Bitmap(320, 240);
+            using (var graphics = Graphics.FromImage(bitmap))
+            using (var font = new Font(FontFamily.GenericSansSerif, 10))
+            {
+                graphics.Clear(Color.Black);
+                graphics.FillEllipse(Brushes.Gray, 60 + (int)(timestamp * 10) % 200, 80, 60, 60);
+                graphics.DrawString(string.Format("{0} {1} t={2:0.000}", _title, visual?.Probe?.Name, timestamp), font, Brushes.White, 4, 4);
+            }
+
+            return bitmap;
+        }
+
+        private class Scope : IDisposable
+        {
+            private Action _end;
+
+            public Scope(Action end)
+            {
+                _end = end;
+            }
+
+            public void Dispose()
+            {
+                _end?.Invoke();
+                _end = null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Replays a stored scan in its own window; the window is registered so that it can be
+    /// captured by handle.
+    /// </summary>
+    public class ReplayController : IAsyncReplayController
+    {
+        private readonly ScanImageContainer _window;
+
+        public ReplayController(ProbeManager probeManager)
+        {
+            ProbeManager = probeManager;
+            _window = new ScanImageContainer("Replay", probeManager);
+            WindowHandle = StandInWindows.Register(_window.Draw);
+        }
+
+        public IntPtr WindowHandle { get; }
+
+        public IScanImageContainer RelayoutControl => _window;
+
+        public IProbeManager ProbeManager { get; }
+
+        public bool IsRunning { get; private set; }
+
+        public List<IImageConverterFileInfo> StorageTasks { get; } = new List<IImageConverterFileInfo>();
+
+        public void Start(D3D9CaptureRegion region, bool loop, bool synchronous)
+        {
+            IsRunning = true;
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+        }
+
+        public void PushAsyncStorageTask(IImageConverterFileInfo fileInfo)
+        {
+            StorageTasks.Add(fileInfo);
+        }
+    }
+
+    public class ResultsWindow : IRenderTargetBitmap
+    {
+        public string Text { get; set; } = "Results";
+    }
+
+    public class DisplayManager : IDisplayManager
+    {
+        private readonly EventWaitHandle _mainSync = new ManualResetEvent(false);
+        private readonly EventWaitHandle _replaySync = new ManualResetEvent(false);
+
+        public MonitorInfoManager MonitorInfoManager { get; } = new MonitorInfoManager(new MonitorInfo(new Rectangle(0, 0, 1920, 1080)));
+
+        public object DicomEncoder { get; } = new DicomEncoder();
+
+        public IBitmap CreateBitmap(INativeBitmap nativeBitmap)
+        {
+            return (nativeBitmap as NativeBitmap)?.Bitmap == null ? null : new BitmapImage(((NativeBitmap)nativeBitmap).Bitmap);
+        }
+
+        public IBitmap BlendResultsWindow(IBitmap bitmap, IRenderTargetBitmap resultsWindow)
+        {
+            if (bitmap != null && resultsWindow is ResultsWindow results)
+            {
+                using (var graphics = Graphics.FromImage(bitmap.Bitmap))
+                using (var font = new Font(FontFamily.GenericSansSerif, 9))
+                {
+                    graphics.DrawString(results.Text, font, Brushes.Yellow, 4, bitmap.Bitmap.Height - 20);
+                }
+            }
+
+            return bitmap;
+        }
+
+        public IEnumerable<EventWaitHandle> ResetD3DCaptureSyncHandle(bool isReplayWindow)
+        {
+            var handle = isReplayWindow ? _replaySync : _mainSync;
+            handle.Reset();
+            return new[] { handle };
+        }
+
+        public void AchieveDeviceIds(ref string deviceId, ref string deviceSerialNumber)
+        {
+            var hash = Math.Abs(Environment.MachineName.Aggregate(17, (h, c) => h * 31 + c));
+            deviceId = "DEV" + hash.ToString("X8");
+            deviceSerialNumber = "SN" + (hash % 1000000).ToString("D6");
+        }
+    }
+}
