@@ -2,14 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Alsaren.Infrastructure;
+using Alsaren.Infrastructure.Environment;
 using Alsaren.Infrastructure.Interfaces;
 using Alsaren.Infrastructure.Media;
+using Alsaren.Mode.Interfaces.Tutorials;
 using Alsaren.Models.Base;
 using Alsaren.Models.IO.Storage;
 using Alsaren.Models.IO.Storage.Vid;
+using Alsaren.Modules.ArchiveModule;
+using Alsaren.Modules.ClipboardModule;
+using Alsaren.Modules.ExamInfoModule;
+using Alsaren.Modules.ExamInfoModule.ExtraRunExam.ReadId;
+using Alsaren.Modules.IO.Remote;
+using Alsaren.Modules.IO.Remote.vCloud;
+using Alsaren.Services.MessageService;
 using Alsaren.Services.SystemServices;
 using Alsaren.Stubs.Renderer;
 using Alsaren.Stubs.Scanner;
+using Alsaren.Stubs.Screens;
 using UtilityService;
 
 namespace Alsaren
@@ -49,12 +59,23 @@ namespace Alsaren
         public static void Boot()
         {
             Logger.ForceWriteLine("Booting, data folder {0}", ResourceManager.DataFolder);
-            var manager = ServiceManager.Instance;
-
             var settings = new SystemSettingManager();
             Register<ISystemSettingManager>(settings);
             Register<IVCloudSettingManager>(settings);
             Register<ITaskManager>(new TaskManager("Main", ThreadPriority.Normal));
+
+            // The device and the screens (stand-ins).
+            Register<ILicenseManager>(new LicenseManager());
+            Register<IHostManager>(new HostManager());
+            Register<IStatusInfoDisplay>(new StatusInfoDisplay());
+            Register<IMessageBoxService>(new MessageBoxService());
+            Register<IWizardManager>(new WizardManager());
+            Register<IUiService>(new UiService());
+            Register<IClipboardService>(new ClipboardService());
+            Register<IRunningExam>(new RunningExam());
+            Register<IPatientManager>(new PatientManager());
+            Register<ITutorialsService>(new TutorialsService());
+            Register<IReadIdExtraRunningExam>(new ReadIdExtraRunningExamImpl());
 
             // The scanner's engine and the renderer (stand-ins), and the vid storage with the
             // capture sources and replay controller the host screens give it.
@@ -71,6 +92,11 @@ namespace Alsaren
                 ReplayController = replayController,
                 StoreTimeLine = ResourceManager.GetValue("Storage", "StoreTimeLine", 4.0)
             });
+
+            // The remote modules.
+            var vCloudService = new VCloudService_Win();
+            Register<IVCloudService>(vCloudService);
+            Register<IVCloudServiceWin>(vCloudService);
 
             foreach (var service in Started)
             {

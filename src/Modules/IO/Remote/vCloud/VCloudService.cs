@@ -8,19 +8,19 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using AForge.Video;
-using Vinno.DataManager.Threads;
-using Vinno.Infrastructure;
-using Vinno.Infrastructure.CustomEventArgs;
-using Vinno.Infrastructure.DataTypes;
-using Vinno.Infrastructure.Enums;
-using Vinno.Infrastructure.Environment;
-using Vinno.Infrastructure.Interfaces;
-using Vinno.Infrastructure.Logs;
-using Vinno.Infrastructure.Media;
-using Vinno.Infrastructure.Profiling;
-using Vinno.Infrastructure.Utilities;
-using Vinno.IUS.Common.Network;
-using Vinno.IUS.Common.Utilities;
+using Alsaren.DataManager.Threads;
+using Alsaren.Infrastructure;
+using Alsaren.Infrastructure.CustomEventArgs;
+using Alsaren.Infrastructure.DataTypes;
+using Alsaren.Infrastructure.Enums;
+using Alsaren.Infrastructure.Environment;
+using Alsaren.Infrastructure.Interfaces;
+using Alsaren.Infrastructure.Logs;
+using Alsaren.Infrastructure.Media;
+using Alsaren.Infrastructure.Profiling;
+using Alsaren.Infrastructure.Utilities;
+using Alsaren.IUS.Common.Network;
+using Alsaren.IUS.Common.Utilities;
 using Alsaren.Models.Base;
 using Alsaren.Models.Base.Enums;
 using Alsaren.Models.Base.ImageStorage;
@@ -34,17 +34,17 @@ using Alsaren.Modules.ExamInfoModule;
 using Alsaren.Modules.ExamInfoModule.ExtraRunExam.ReadId;
 using Alsaren.Modules.IO.Remote.Examination;
 using Alsaren.Modules.StatusInfoModule.Upload;
-using Vinno.Services.MessageService;
-using Vinno.Services.SystemServices;
-using Vinno.vCloud.Common.Network;
-using Vinno.vCloud.Common.Terminal;
-using Vinno.vCloud.Common.Terminal.LiveVideos;
-using Vinno.vCloud.Common.Terminal.Remedicals;
-using Vinno.vCloud.Common.Terminal.Test;
-using Vinno.vCloud.Comon.Terminal.WorkOrders;
-using Vinno.vCloud.Protocol.Infrastructures;
-using Vinno.vCloud.Push.Configuration;
-using Vinno.vCloud.Terminal;
+using Alsaren.Services.MessageService;
+using Alsaren.Services.SystemServices;
+using Alsaren.vCloud.Common.Network;
+using Alsaren.vCloud.Common.Terminal;
+using Alsaren.vCloud.Common.Terminal.LiveVideos;
+using Alsaren.vCloud.Common.Terminal.Remedicals;
+using Alsaren.vCloud.Common.Terminal.Test;
+using Alsaren.vCloud.Comon.Terminal.WorkOrders;
+using Alsaren.vCloud.Protocol.Infrastructures;
+using Alsaren.vCloud.Push.Configuration;
+using Alsaren.vCloud.Terminal;
 using UtilityService;
 using Alsaren.Modules.ClipboardModule;
 using VDispatcherPriority = System.Windows.Threading.VDispatcherPriority;
@@ -415,7 +415,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
         protected readonly string _terminalMode;
         protected readonly string _dongleOrProcessorId;
         
-        private const string OsImageFile = @"C:\Windows\VINNO WES version.txt";
+        private const string OsImageFile = @"C:\Windows\ALSAREN WES version.txt";
 
         private bool _connected;
         private IntPtr _videoOutputWindowHandle;
@@ -438,11 +438,11 @@ namespace Alsaren.Modules.IO.Remote.vCloud
         public VCloudService()
         {
             _status = VCloudStatus.Disconnected;
-            Vinno.IUS.Common.Log.Logger.RegisterEngine(new TraceLogEngine());
+            Alsaren.IUS.Common.Log.Logger.RegisterEngine(new TraceLogEngine());
 
             vCloudTerminalInitializer.Initialize(false);
 
-            System.IO.VinnoDirectory.CreateDirectory(UploadFolder);
+            System.IO.AlsarenDirectory.CreateDirectory(UploadFolder);
 
             WorkOrderPatients = _workOrderPatients.AsReadOnly();
             DiagnosisPackages = _diagnosisPackages.AsReadOnly();
@@ -460,7 +460,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
             var nonDongleMode = ResourceManager.GetValue<int>("Flyinsono", "NonDongleMode", 0);
             if (nonDongleMode == 1)
             {
-                string id = Vinno.vCloud.Terminal.CpuInfo.MachineId;
+                string id = Alsaren.vCloud.Terminal.CpuInfo.MachineId;
 
                 if (!string.IsNullOrWhiteSpace(id))
                 {
@@ -757,7 +757,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
             var vStationPort = _systemSettingManager.GetParameterValue<string>("VstationPort", "7104");
             // One connection is shared by the whole batch and closed in finally, even if an upload
             // throws.
-            var vStation = new Vinno.vCloud.Terminal.vStation.vStation(vStationIp, vStationPort, 15);
+            var vStation = new Alsaren.vCloud.Terminal.vStation.vStation(vStationIp, vStationPort, 15);
             try
             {
                 // If the connection fails, every file in the batch is marked Failed so it can be
@@ -778,7 +778,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
             }
         }
 
-        private void VstationUploadFile(string path, Vinno.vCloud.Terminal.vStation.IvStation vStation)
+        private void VstationUploadFile(string path, Alsaren.vCloud.Terminal.vStation.IvStation vStation)
         {
             // The result starts as Failed, so an exception or a false return both leave the file
             // marked Failed.
@@ -1384,7 +1384,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
             {
                 if (terminal != null)
                 {
-                    var liveVideo = _terminal.GetFeature<ILiveVideo>(TerminalFeatureType.Live);
+                    var liveVideo = terminal.GetFeature<ILiveVideo>(TerminalFeatureType.Live);
                     if (liveVideo != null)
                     {
                         liveVideo.PreviewCameraCapured -= OnPreviewCaptureLocalCameraChanged;
@@ -1983,9 +1983,8 @@ namespace Alsaren.Modules.IO.Remote.vCloud
                     }
                 }
 
-                // Reached only when _terminal is still set, because the Stopped branch above can
-                // clear it.
-                if (_terminal.Status == TerminalStatus.Connected)
+                // Skipped when the Stopped branch above has released the terminal.
+                if (_terminal != null && _terminal.Status == TerminalStatus.Connected)
                 {
                     var organizationName = _terminal.GetOrganizationName();
                     OrganizationName = organizationName;
@@ -2025,7 +2024,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
         {
             try
             {
-                VinnoFile.Delete(uploadFileInfo.FailedPath);
+                AlsarenFile.Delete(uploadFileInfo.FailedPath);
             }
             catch (Exception)
             {
@@ -2251,11 +2250,11 @@ namespace Alsaren.Modules.IO.Remote.vCloud
 
             // The OS version file takes priority; when it exists but cannot be read, the result
             // stays "N/A" and the PC_OS setting is not tried.
-            if (VinnoFile.Exists(OsImageFile))
+            if (AlsarenFile.Exists(OsImageFile))
             {
                 try
                 {
-                    using (StreamReader sr = new VinnoStreamReader(OsImageFile))
+                    using (StreamReader sr = new AlsarenStreamReader(OsImageFile))
                     {
                         p = sr.ReadToEnd();
                         // Trailing line breaks are removed so the version goes out as a single
