@@ -14,6 +14,7 @@ using Alsaren.Modules.ClipboardModule;
 using Alsaren.Modules.ExamInfoModule;
 using Alsaren.Modules.ExamInfoModule.ExtraRunExam.ReadId;
 using Alsaren.Modules.IO.Remote;
+using Alsaren.Modules.IO.Remote.Examination;
 using Alsaren.Modules.IO.Remote.vCloud;
 using Alsaren.Services.MessageService;
 using Alsaren.Services.SystemServices;
@@ -93,10 +94,12 @@ namespace Alsaren
                 StoreTimeLine = ResourceManager.GetValue("Storage", "StoreTimeLine", 4.0)
             });
 
-            // The remote modules.
+            // The remote modules; the recorder captures the replay window.
             var vCloudService = new VCloudService_Win();
             Register<IVCloudService>(vCloudService);
             Register<IVCloudServiceWin>(vCloudService);
+            RemoteExaminationRecordManager.Instance.CaptureReplayWindowHandle = replayController.WindowHandle;
+            Register<IRemoteExaminationService>(new RemoteExaminationServiceImpl());
 
             foreach (var service in Started)
             {

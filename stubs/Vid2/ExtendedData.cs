@@ -118,7 +118,7 @@ namespace Alsaren.vCloud.Common.Vid2
 
         public int ImageCount => _frames.Count;
 
-        /// <summary>Finds the camera blob among the blobs in data; null if there is none.</summary>
+        /// <summary>Finds the camera blob among the blobs in data; null if there is none or it holds no frames.</summary>
         public static AlsarenCameraExtendedData FromBytes(byte[] data, string filePath)
         {
             var position = 0;
@@ -131,7 +131,8 @@ namespace Alsaren.vCloud.Common.Vid2
                 }
                 if (Encoding.ASCII.GetString(data, position, 4) == Marker)
                 {
-                    return new AlsarenCameraExtendedData(data, position + 8, length);
+                    var camera = new AlsarenCameraExtendedData(data, position + 8, length);
+                    return camera.ImageCount > 0 ? camera : null;
                 }
                 position += 8 + length;
             }
