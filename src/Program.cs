@@ -15,9 +15,12 @@ using Alsaren.Modules.ExamInfoModule;
 using Alsaren.Modules.ExamInfoModule.ExtraRunExam.ReadId;
 using Alsaren.Modules.IO.Remote;
 using Alsaren.Modules.IO.Remote.Examination;
+using Alsaren.Modules.IO.Remote.Maintaince;
 using Alsaren.Modules.IO.Remote.vCloud;
+using Alsaren.RemoteMaintaince;
 using Alsaren.Services.MessageService;
 using Alsaren.Services.SystemServices;
+using Alsaren.Services.SystemServices.Dignostic;
 using Alsaren.Stubs.Renderer;
 using Alsaren.Stubs.Scanner;
 using Alsaren.Stubs.Screens;
@@ -100,6 +103,8 @@ namespace Alsaren
             Register<IVCloudServiceWin>(vCloudService);
             RemoteExaminationRecordManager.Instance.CaptureReplayWindowHandle = replayController.WindowHandle;
             Register<IRemoteExaminationService>(new RemoteExaminationServiceImpl());
+            Register<IApiExecuteEngine>(new ApiExecuteEngine(settings));
+            Register<IRemoteMaintainceService>(new RemoteMaintainceServiceImpl());
 
             foreach (var service in Started)
             {
