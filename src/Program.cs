@@ -16,6 +16,7 @@ using Alsaren.Modules.ExamInfoModule.ExtraRunExam.ReadId;
 using Alsaren.Modules.IO.Remote;
 using Alsaren.Modules.IO.Remote.Examination;
 using Alsaren.Modules.IO.Remote.Maintaince;
+using Alsaren.Modules.IO.Remote.Tutorial;
 using Alsaren.Modules.IO.Remote.vCloud;
 using Alsaren.RemoteMaintaince;
 using Alsaren.Services.MessageService;
@@ -105,6 +106,7 @@ namespace Alsaren
             Register<IRemoteExaminationService>(new RemoteExaminationServiceImpl());
             Register<IApiExecuteEngine>(new ApiExecuteEngine(settings));
             Register<IRemoteMaintainceService>(new RemoteMaintainceServiceImpl());
+            Register<IRemoteTutorialsService>(new RtService());
 
             foreach (var service in Started)
             {
