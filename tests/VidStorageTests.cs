@@ -9,6 +9,7 @@ using Alsaren.Models.Base;
 using Alsaren.Models.Base.ImageStorage;
 using Alsaren.Models.IO.Storage;
 using Alsaren.Models.IO.Storage.Vid;
+using Alsaren.Models.SpecificImpl.PhysicalCoordinates;
 using Alsaren.Modules.ClipboardModule.Models;
 using Alsaren.Stubs.Renderer;
 using Alsaren.Stubs.Scanner;
@@ -94,6 +95,24 @@ namespace Alsaren.Tests
         }
 
         [Fact]
+        public void FramesWithoutImageDepthAreLeftOut()
+        {
+            var viewPort = (ViewPort)_visual.Areas[0].ViewPort;
+            var physical = viewPort.Physical;
+            viewPort.Physical = new ConvexTissuePhysicalCoordinate { DepthEnd = 0 };
+            try
+            {
+                var path = NewPath();
+                Assert.Equal(new[] { "created True", "stored ok" }, Store(path, VisualStates.FreezedSingle, new StoreConfiguration(), new ExtraCommand()));
+                Assert.False(File.Exists(path));
+            }
+            finally
+            {
+                viewPort.Physical = physical;
+            }
+        }
+
+        [Fact]
         public void LiveCyclicScanIsRecordedUntilTheSessionCloses()
         {
             _visual.StoreSession = new StorageSession(25);
@@ -146,6 +165,10 @@ namespace Alsaren.Tests
                 var failedPath = NewPath();
                 Assert.Equal(new[] { "created True", "stored error" }, Store(failedPath, VisualStates.FreezedSingle, new StoreConfiguration(), new ExtraCommand()));
                 Assert.False(File.Exists(failedPath));
+
+                _visual.StoreSession = new StorageSession(25);
+                var cyclic = Store(NewPath(), VisualStates.Live, new StoreConfiguration { StoreMode = StoreModeEnum.CyclicScan }, new ExtraCommand { Commands = { { StoreParameterEnum.StorageCycle, new StoreCommand<bool>(true) } } });
+                Assert.Equal(new[] { "created True", "stored error" }, cyclic);
 
                 var gray = new ExtraCommand();
                 gray.Commands[StoreParameterEnum.ColorToGray] = new StoreCommand<IImageConverterFileInfo>(new GrayConversion());

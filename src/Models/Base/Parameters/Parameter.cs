@@ -30,27 +30,35 @@ namespace Alsaren.Models.Base.Parameters
         }
     }
 
-    public class BoolParameter : Parameter
+    public abstract class Parameter<T> : Parameter
     {
-        private bool _value;
+        private T _value;
 
-        public BoolParameter(string name, bool value, bool isRuntime = false)
+        protected Parameter(string name, T value, bool isRuntime)
             : base(name, isRuntime)
         {
             _value = value;
         }
 
-        public bool Value
+        public T Value
         {
             get { return _value; }
             set
             {
-                if (_value != value)
+                if (!Equals(_value, value))
                 {
                     _value = value;
                     OnValueChanged();
                 }
             }
+        }
+    }
+
+    public class BoolParameter : Parameter<bool>
+    {
+        public BoolParameter(string name, bool value, bool isRuntime = false)
+            : base(name, value, isRuntime)
+        {
         }
 
         public override string Text
@@ -60,27 +68,11 @@ namespace Alsaren.Models.Base.Parameters
         }
     }
 
-    public class StringParameter : Parameter
+    public class StringParameter : Parameter<string>
     {
-        private string _value;
-
         public StringParameter(string name, string value, bool isRuntime = false)
-            : base(name, isRuntime)
+            : base(name, value, isRuntime)
         {
-            _value = value;
-        }
-
-        public string Value
-        {
-            get { return _value; }
-            set
-            {
-                if (_value != value)
-                {
-                    _value = value;
-                    OnValueChanged();
-                }
-            }
         }
 
         public override string Text

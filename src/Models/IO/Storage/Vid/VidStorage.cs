@@ -507,7 +507,9 @@ namespace Alsaren.Models.IO.Storage.Vid
 					Stop();
 					return;
 				}
-				this._captureRequest.Release();
+				// Null-checked as in Stop: a failed capture has already disposed and cleared the
+				// semaphore while the timer keeps ticking until the session closes.
+				this._captureRequest?.Release();
 			}
 
 			private void Stop()
