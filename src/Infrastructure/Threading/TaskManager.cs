@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,16 +16,20 @@ namespace UtilityService
     }
 
     /// <summary>
-    /// A serial queue: its tasks run one after another on the manager's own thread.
+    /// A serial queue: its tasks run one after another on a thread of the manager's own, which
+    /// ends when the queue is empty.
     /// </summary>
     public class TaskManager : ITaskManager
     {
-        private readonly BlockingCollection<TaskProxy> _queue = new BlockingCollection<TaskProxy>();
+        private readonly Queue<TaskProxy> _queue = new Queue<TaskProxy>();
+        private readonly string _name;
+        private readonly ThreadPriority _priority;
+        private bool _running;
 
         public TaskManager(string name, ThreadPriority priority, uint maxCount = 0)
         {
-            var thread = new Thread(Run) { Name = name, Priority = priority, IsBackground = true };
-            thread.Start();
+            _name = name;
+            _priority = priority;
         }
 
         public TaskProxy StartNewTaskProxy(string name, Action action, Action<TaskProxy> continueWith = null)
@@ -42,14 +45,35 @@ namespace UtilityService
         public TaskProxy StartNewTaskProxy(string name, Action<TaskProxy> action, Action<TaskProxy> continueWith)
         {
             var proxy = new TaskProxy(name, action, continueWith);
-            _queue.Add(proxy);
+            lock (_queue)
+            {
+                _queue.Enqueue(proxy);
+                if (!_running)
+                {
+                    _running = true;
+                    new Thread(Run) { Name = _name, Priority = _priority, IsBackground = true }.Start();
+                }
+            }
+
             return proxy;
         }
 
         private void Run()
         {
-            foreach (var proxy in _queue.GetConsumingEnumerable())
+            while (true)
             {
+                TaskProxy proxy;
+                lock (_queue)
+                {
+                    if (_queue.Count == 0)
+                    {
+                        _running = false;
+                        return;
+                    }
+
+                    proxy = _queue.Dequeue();
+                }
+
                 proxy.Execute();
             }
         }
