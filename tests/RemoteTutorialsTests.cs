@@ -228,8 +228,8 @@ namespace Alsaren.Tests
             Assert.Equal("Liver", upload.ApplicationId);
             Assert.Equal("C5-2-Abdomen-", upload.Application);
             Assert.False(File.Exists(queued[1] + ".xml") || File.Exists(queued[1] + ".png"));
-            Assert.True(Env.WaitFor(() => clip.State == ClipImageState.Succeed));
-            Assert.Equal("UploadOk", clip.StateDescription);
+            Assert.True(Env.WaitFor(() => clip.StateDescription == "UploadOk"));
+            Assert.Equal(ClipImageState.Succeed, clip.State);
             Assert.True(File.Exists(queued[0]));
             Assert.Equal(UploadFileStatus.Failed, provider.Files.Single(f => f.FailedPath == queued[0]).Status);
 

@@ -158,10 +158,9 @@ namespace AForge.Video.DirectShow
         {
             var bitmap = new Bitmap(size.Width, size.Height, PixelFormat.Format24bppRgb);
             using (Graphics g = Graphics.FromImage(bitmap))
-            using (var font = new Font(FontFamily.GenericSansSerif, Math.Max(6, size.Height / 16f), GraphicsUnit.Pixel))
             {
+                // Shapes only: text drawing is not thread-safe in GDI+ under Mono.
                 g.Clear(_index == 0 ? Color.DarkSlateBlue : Color.DarkOliveGreen);
-                g.DrawString(FilterInfoCollection.Names[_index] + "  #" + frame, font, Brushes.White, 4, 4);
                 int mark = Math.Max(4, size.Height / 8);
                 int x = frame * 6 % Math.Max(1, size.Width - mark);
                 g.FillEllipse(Brushes.OrangeRed, x, (size.Height - mark) / 2, mark, mark);

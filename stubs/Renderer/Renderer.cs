@@ -81,11 +81,12 @@ namespace Alsaren.Stubs.Renderer
             var timestamp = (visual?.CinePlayer as CinePlayer)?.CurrentTimestamp ?? 0;
             var bitmap = new Bitmap(320, 240);
             using (var graphics = Graphics.FromImage(bitmap))
-            using (var font = new Font(FontFamily.GenericSansSerif, 10))
             {
+                // The timestamp shows as the length of the top bar (20 px a second) and the place of
+                // the disc; shapes only, as text drawing is not thread-safe in GDI+ under Mono.
                 graphics.Clear(Color.Black);
-                graphics.FillEllipse(Brushes.Gray, 60 + (int)(timestamp * 10) % 200, 80, 60, 60);
-                graphics.DrawString(string.Format("{0} {1} t={2:0.000}", _title, visual?.Probe?.Name, timestamp), font, Brushes.White, 4, 4);
+                graphics.FillRectangle(Brushes.White, 0, 0, (int)(timestamp * 20) % 320, 6);
+                graphics.FillEllipse(_title == "Replay" ? Brushes.SeaGreen : Brushes.Gray, 60 + (int)(timestamp * 10) % 200, 80, 60, 60);
             }
 
             return bitmap;
@@ -149,9 +150,11 @@ namespace Alsaren.Stubs.Renderer
         }
     }
 
+    /// <summary>
+    /// The results window, blended in as a bar at the bottom of a capture.
+    /// </summary>
     public class ResultsWindow : IRenderTargetBitmap
     {
-        public string Text { get; set; } = "Results";
     }
 
     public class DisplayManager : IDisplayManager
@@ -170,12 +173,11 @@ namespace Alsaren.Stubs.Renderer
 
         public IBitmap BlendResultsWindow(IBitmap bitmap, IRenderTargetBitmap resultsWindow)
         {
-            if (bitmap != null && resultsWindow is ResultsWindow results)
+            if (bitmap != null && resultsWindow is ResultsWindow)
             {
                 using (var graphics = Graphics.FromImage(bitmap.Bitmap))
-                using (var font = new Font(FontFamily.GenericSansSerif, 9))
                 {
-                    graphics.DrawString(results.Text, font, Brushes.Yellow, 4, bitmap.Bitmap.Height - 20);
+                    graphics.FillRectangle(Brushes.Yellow, 0, bitmap.Bitmap.Height - 20, bitmap.Bitmap.Width / 2, 16);
                 }
             }
 
