@@ -57,17 +57,14 @@ namespace Alsaren.Stubs.Renderer
 
         public bool Active { get; set; }
 
-        public int OpenSessions { get; private set; }
-
         public IDisposable StartCaptureSession()
         {
-            OpenSessions++;
-            return new Scope(() => OpenSessions--);
+            return new Scope();
         }
 
         public IDisposable CoerciveCaptureRegion(D3D9CaptureRegion region)
         {
-            return new Scope(() => { });
+            return new Scope();
         }
 
         public INativeBitmap Capture(D3D9CaptureRegion region)
@@ -94,17 +91,8 @@ namespace Alsaren.Stubs.Renderer
 
         private class Scope : IDisposable
         {
-            private Action _end;
-
-            public Scope(Action end)
-            {
-                _end = end;
-            }
-
             public void Dispose()
             {
-                _end?.Invoke();
-                _end = null;
             }
         }
     }
@@ -130,23 +118,16 @@ namespace Alsaren.Stubs.Renderer
 
         public IProbeManager ProbeManager { get; }
 
-        public bool IsRunning { get; private set; }
-
-        public List<IImageConverterFileInfo> StorageTasks { get; } = new List<IImageConverterFileInfo>();
-
         public void Start(D3D9CaptureRegion region, bool loop, bool synchronous)
         {
-            IsRunning = true;
         }
 
         public void Stop()
         {
-            IsRunning = false;
         }
 
         public void PushAsyncStorageTask(IImageConverterFileInfo fileInfo)
         {
-            StorageTasks.Add(fileInfo);
         }
     }
 

@@ -172,8 +172,6 @@ namespace Alsaren.Modules.StatusInfoModule.Upload
 
         public static UploadStatusManager Instance { get; } = new UploadStatusManager();
 
-        public event EventHandler<UploadFileInfo> UploadInfoChanged;
-
         public IList<UploadFileInfo> Files
         {
             get
@@ -192,8 +190,6 @@ namespace Alsaren.Modules.StatusInfoModule.Upload
                 _providers.RemoveAll(p => p.Source == provider.Source);
                 _providers.Add(provider);
             }
-
-            provider.FileInfoChanged += (sender, fileInfo) => UploadInfoChanged?.Invoke(sender, fileInfo);
         }
 
         public IUploadInfoProvider GetProvider(string source)

@@ -39,8 +39,6 @@ namespace Alsaren.Modules.IO.Remote.Maintaince.RequestCommand
 
         public bool IsFinished => CommandStatus == RequestCommandStatus.Succeeded || CommandStatus == RequestCommandStatus.Failed || CommandStatus == RequestCommandStatus.Canceled;
 
-        public event EventHandler Changed;
-
         protected static IRemoteMaintainceService Service => ServiceManager.Instance.GetService<IRemoteMaintainceService>();
 
         protected static IAfterSales AfterSales => Service?.AfterSales;
@@ -91,7 +89,6 @@ namespace Alsaren.Modules.IO.Remote.Maintaince.RequestCommand
         {
             CommandStatus = status;
             Prompt = prompt;
-            Changed?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
