@@ -83,6 +83,11 @@ namespace Alsaren.Tests
             Cloud.DisconnectVCloudServer();
             Assert.Equal(VCloudStatus.Disconnected, Cloud.Status);
             Assert.Null(Cloud.Terminal);
+            Cloud.Reset();
+            Assert.Equal(VCloudStatus.Connected, Cloud.Status);
+            Env.Set("VCloudConnected", false);
+            Cloud.Reset();
+            Assert.Equal(VCloudStatus.Disconnected, Cloud.Status);
 
             Env.ConnectCloud();
             CloudServer.StopTerminals();
@@ -117,17 +122,20 @@ namespace Alsaren.Tests
             Assert.True(Env.WaitFor(() => Cloud.CheckEnableVcloudStatus == CheckEnableVcloudStatus.Error));
             Assert.False(Cloud.Enable);
 
-            Env.Set("VCloudServers", "Far,cloud.invalid,9100,,,true,false;Local,127.0.0.1,9100,,,false,false");
+            Env.Set("VCloudServers", "Far,cloud.invalid,9100,,,true,false;Local,127.0.0.1,9101,,,false,false");
             Cloud.CheckEnableVcloudServer();
             Assert.True(Env.WaitFor(() => Cloud.CheckEnableVcloudStatus == CheckEnableVcloudStatus.Connected));
 
             Assert.Equal(VCloudStatus.Connected, Cloud.Status);
-            Assert.Equal("Far,cloud.invalid,9100,,,True,False;Local,127.0.0.1,9100,,,False,True", settings.GetParameterValue("VCloudServers", ""));
-            Assert.Equal("Local,127.0.0.1,9100,,,False,True", settings.GetParameterValue("VCloudDefaultServer", ""));
+            Assert.Equal("Far,cloud.invalid,9100,,,True,False;Local,127.0.0.1,9101,,,False,True", settings.GetParameterValue("VCloudServers", ""));
+            Assert.Equal("Local,127.0.0.1,9101,,,False,True", settings.GetParameterValue("VCloudDefaultServer", ""));
             Assert.True(settings.GetParameterValue("EnableRemoteMaintaince", false));
-            Assert.Contains("VCloudDefaultServer", File.ReadAllText(Path.Combine(Alsaren.Infrastructure.ResourceManager.DataFolder, "SystemSettings.xml")));
+            var saved = File.ReadAllText(Path.Combine(Alsaren.Infrastructure.ResourceManager.DataFolder, "SystemSettings.xml"));
+            Assert.Contains("VCloudDefaultServer", saved);
+            Assert.Contains("<String Name=\"VCloudPort\" Value=\"9101\" />", saved);
             Assert.Equal(1, CloudServer.SpeedTests);
             Env.Set("VCloudDefaultServer", "");
+            Env.Set("VCloudPort", 9100);
         }
 
         [Fact]

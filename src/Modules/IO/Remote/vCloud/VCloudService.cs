@@ -691,6 +691,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
             ((StringParameter)_systemSettingManager.Parameters.TryGetItem("VCloudDefaultServer")).Value = _vCloudDefaultServer;
             _vCloudEnalbedParameter.Value = Enable;
             _hostParameter.Value = Host;
+            _portParameter.Value = Port.ToString();
             _vCloudConnectedParameter.Value = _connected;
             _enableRemoteMaintainceParameter.Value = _enableRemoteMaintaince;
 
@@ -2232,15 +2233,23 @@ namespace Alsaren.Modules.IO.Remote.vCloud
 
         public void Reset()
         {
-            // The Enable setter runs only when the in-memory state differs from the stored
-            // settings, which avoids rebuilding the connection for nothing.
+            // The connection is rebuilt only when the in-memory state differs from the stored
+            // settings, which avoids rebuilding it for nothing.
             if (Enable != _vCloudEnalbedParameter.Value || _connected != _vCloudConnectedParameter.Value)
             {
                 // _connected is restored before Enable is set, because the Enable setter calls
-                // UpdateConnection, which reads _connected.
+                // UpdateConnection, which reads _connected. When Enable is unchanged its setter
+                // does nothing, so the connection is updated here.
                 _connected = ((BoolParameter)(_systemSettingManager.Parameters.GetItem("VCloudConnected"))).Value;
                 var enable = ((BoolParameter)(_systemSettingManager.Parameters.GetItem("VCloudEnable"))).Value;
-                Enable = enable;
+                if (Enable == enable)
+                {
+                    UpdateConnection();
+                }
+                else
+                {
+                    Enable = enable;
+                }
             }
         }
 
