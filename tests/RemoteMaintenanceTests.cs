@@ -81,11 +81,27 @@ namespace Alsaren.Tests
                 timer.Interval = TimeSpan.FromSeconds(600);
             }
 
-            Connect();
+            Connect(false);
+            var pending = Service.RemoteCommand;
             Env.Cloud.DisconnectVCloudServer();
             Assert.Null(Service.CustomerServer);
             Assert.Null(Service.RemoteCommand);
             Assert.Null(Service.AfterSales);
+            Assert.Equal(RequestCommandStatus.Canceled, pending.CommandStatus);
+            Assert.Equal("CloudDisconnected", pending.Prompt);
+        }
+
+        [Fact]
+        public void RefusedEngineerCannotAct()
+        {
+            Connect(false);
+            ((RequestConnectCommand)Service.RemoteCommand).Reply(false);
+            Service.ClearRemoteCommand();
+            CloudServer.RunScript("refused", ScriptPackageTests.Package(("run.sh", "echo hi")));
+            CloudServer.CallApi("Settings/VstationPort", "1", 1);
+            Assert.False(Env.WaitFor(() => CloudServer.ScriptResults.Any() || CloudServer.TerminalApiXml != null, 1000));
+            Assert.Null(Service.CustomerServer);
+            Assert.Equal(new[] { false }, CloudServer.ConnectReplies.ToArray());
         }
 
         [Fact]
@@ -98,6 +114,12 @@ namespace Alsaren.Tests
             Assert.Null(Service.RemoteCommand);
             CloudServer.CallApi("Settings/VstationPort", "1", 1);
             Assert.Null(CloudServer.TerminalApiXml);
+            CloudServer.EngineerConnect("Eng", "E1");
+            Assert.Null(Service.CustomerServer);
+            Assert.Null(Service.RemoteCommand);
+            CloudServer.RequestLogs(DateTime.Today, DateTime.Today);
+            Assert.Null(Service.RemoteCommand);
+            Assert.Empty(CloudServer.StoredFiles("Logs"));
             Env.Set("EnableRemoteMaintaince", true);
             Assert.True(CloudServer.RemoteServiceEnabled);
         }

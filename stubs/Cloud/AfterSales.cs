@@ -122,6 +122,12 @@ namespace Alsaren.vCloud.Common.Terminal.AfterSaleses
             {
                 CloudServer.ConnectReplies.Add(accepted);
             }
+
+            // A refused engineer's session ends on the cloud side, which the device sees as no master.
+            if (!accepted)
+            {
+                CloudServer.EngineerLeave();
+            }
         }
 
         public void UploadLog(string packagePath)

@@ -125,8 +125,16 @@ namespace Alsaren.Stubs.Servers
             File.WriteAllBytes(Path.Combine(StorePath("Patches"), name), content);
         }
 
+        /// <summary>
+        /// An engineer attaches to the device, unless it reported its remote service off.
+        /// </summary>
         public static void EngineerConnect(string name, string id)
         {
+            if (!RemoteServiceEnabled)
+            {
+                return;
+            }
+
             Engineer = new MasterInfo { UserName = name, UserId = id };
             Send(Engineer, ProgressDetailType.Connect);
         }
@@ -285,8 +293,17 @@ namespace Alsaren.Stubs.Servers
             }
         }
 
+        /// <summary>
+        /// Hands the engineer's message to the connected devices; nothing is sent to a device that
+        /// reported its remote service off.
+        /// </summary>
         private static void Send(object message, ProgressDetailType detail)
         {
+            if (!RemoteServiceEnabled)
+            {
+                return;
+            }
+
             _lastDetail = detail;
             foreach (var terminal in Connected())
             {

@@ -43,16 +43,21 @@ namespace Alsaren.Modules.IO.Remote.Maintaince.RequestCommand
 
         protected static IAfterSales AfterSales => Service?.AfterSales;
 
+        private const string CloudDisconnectedPrompt = "CloudDisconnected";
+
         public void SetCloudDisconnectPrompt()
         {
-            SetState(CommandStatus, "CloudDisconnected");
+            SetState(CommandStatus, CloudDisconnectedPrompt);
         }
 
+        /// <summary>
+        /// A cloud-disconnect prompt set before the cancel stays, so holders can see why it ended.
+        /// </summary>
         public void Cancel(bool byRemote)
         {
             if (!IsFinished)
             {
-                SetState(RequestCommandStatus.Canceled, byRemote ? "RemoteRequestInterrupted" : "RemoteRequestCanceled");
+                SetState(RequestCommandStatus.Canceled, Prompt == CloudDisconnectedPrompt ? Prompt : byRemote ? "RemoteRequestInterrupted" : "RemoteRequestCanceled");
             }
         }
 
@@ -186,7 +191,11 @@ namespace Alsaren.Modules.IO.Remote.Maintaince.RequestCommand
                 }
             }
 
-            AfterSales.UploadLog(PackagePath);
+            // A command finished meanwhile (interrupted or failed) hands nothing to the feature.
+            if (!IsFinished)
+            {
+                AfterSales.UploadLog(PackagePath);
+            }
         }
     }
 
@@ -199,7 +208,13 @@ namespace Alsaren.Modules.IO.Remote.Maintaince.RequestCommand
         public RequestPatchCommand(string patchName)
         {
             PatchName = patchName;
-            StartWork(() => AfterSales.DownloadPatch(PatchName));
+            StartWork(() =>
+            {
+                if (!IsFinished)
+                {
+                    AfterSales.DownloadPatch(PatchName);
+                }
+            });
         }
 
         public string PatchName { get; }
