@@ -110,6 +110,9 @@ namespace Alsaren.Tests
             Enable();
             Env.Set("ShowTutorialControlPanel", false);
             Assert.False(Service.Enable);
+            Env.Set("RtHost", "localhost");
+            Assert.False(Service.Enable);
+            Env.Set("RtHost", "127.0.0.1");
             Env.Set("RtEnable", false);
             Env.Set("ShowTutorialControlPanel", true);
             Assert.False(Service.Enable);

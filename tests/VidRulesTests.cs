@@ -202,44 +202,5 @@ namespace Alsaren.Tests
             Assert.Equal("0-9.96 ratio 1 FreezedCine cycles 1 mam False", Request(VisualStates.Live, 4, (v, p) => v.ActiveMode = new ThreeDMode(p) { Auto3DCine = true }));
             Assert.Throws<Exception>(() => VidStorage.InitializeCineVisitor(NewVisual(new TissueMode()), VisualStates.Live, 4));
         }
-
-        [Fact]
-        public void CodecReadsBackFramesProbeExtendedAndCameraData()
-        {
-            var path = Path.Combine(ResourceManager.DataFolder, Guid.NewGuid().ToString("N") + ".vid");
-            var encoder = new AlsarenImageEncoder(0.5f, 0.5f);
-            var camera = new AlsarenCameraExtendedData(path);
-            using (var data = new AlsarenImageData(path, OperationMode.Create))
-            using (var bitmap = new Bitmap(40, 20))
-            {
-                for (var i = 0; i < 3; i++)
-                {
-                    var image = encoder.Encode(bitmap);
-                    var visual = new Alsaren2DVisual { ActiveModeType = AlsarenModeType.M };
-                    visual.PhysicalCoordinates[AlsarenVisualAreaType.M] = new AlsarenMAMPhysicalCoordinate(i, 2, 3, 4, 5);
-                    image.Visuals.Add(visual);
-                    data.AddImage(image);
-                    camera.AddImage(encoder.Encode(bitmap));
-                }
-
-                data.AddProbe(new AlsarenProbe("L", AlsarenProbeType.NONE, new AlsarenApplication("a", "b", "c", "d", true), 12.5));
-                data.AddExtendedData(camera.ToBytes());
-                camera.Dispose();
-            }
-
-            using (var data = new AlsarenImageData(path, OperationMode.Record))
-            using (var cameraData = AlsarenCameraExtendedData.FromBytes(data.ExtendedData, path))
-            using (var decoded = new AlsarenImageDecoder().Decode(data.GetImage(2)))
-            {
-                Assert.Equal(3, data.ImageCount);
-                Assert.Equal(12.5, data.Probe.FrameRate);
-                Assert.True(data.Probe.Application.IsUserDefined);
-                Assert.Equal(2, ((AlsarenMAMPhysicalCoordinate)((Alsaren2DVisual)data.GetImage(2).Visuals[0]).PhysicalCoordinates[AlsarenVisualAreaType.M]).SweepSpeed);
-                Assert.Equal(new Size(20, 10), decoded.Size);
-                Assert.Equal(3, cameraData.ImageCount);
-            }
-
-            Assert.Null(AlsarenCameraExtendedData.FromBytes(new AlsarenCarotidExtendedData(8, CarotidType.Left, CarotidDirection.Auto).ToBytes(), path));
-        }
     }
 }

@@ -25,17 +25,6 @@ namespace Alsaren.Tests
         private readonly IVidStorage _storage = ServiceManager.Instance.GetService<IVidStorage>();
         private readonly Visual _visual = (Visual)ServiceManager.Instance.GetService<IProbeManager>().ScanImage.LiveVisual;
 
-        internal class StoreConfiguration : IStoreConfiguration
-        {
-            public StoreModeEnum StoreMode { get; set; } = StoreModeEnum.Cine;
-
-            public StoreDestinationEnum Destination { get; set; } = StoreDestinationEnum.Local;
-        }
-
-        private class GrayConversion : IImageConverterFileInfo
-        {
-        }
-
         private static string NewPath() => Path.Combine(ResourceManager.DataFolder, "Store", Guid.NewGuid().ToString("N") + ".vid");
 
         private List<string> Store(string path, BaseState state, StoreConfiguration configuration, ExtraCommand extra)
@@ -78,7 +67,7 @@ namespace Alsaren.Tests
             player.CustomizedEndFrame = new CineFrame(2.0);
             var path = NewPath();
 
-            var events = Store(path, VisualStates.FreezedCine, new StoreConfiguration(), new ExtraCommand());
+            var events = Store(path, VisualStates.FreezedCine, new StoreConfiguration { StoreMode = StoreModeEnum.Cine }, new ExtraCommand());
 
             Assert.Equal(new[] { "created True", "stored ok" }, events);
             using (var data = new AlsarenImageData(path))
@@ -171,7 +160,7 @@ namespace Alsaren.Tests
                 Assert.Equal(new[] { "created True", "stored error" }, cyclic);
 
                 var gray = new ExtraCommand();
-                gray.Commands[StoreParameterEnum.ColorToGray] = new StoreCommand<IImageConverterFileInfo>(new GrayConversion());
+                gray.Commands[StoreParameterEnum.ColorToGray] = new StoreCommand<IImageConverterFileInfo>(new ImageConverterFileInfo());
                 Assert.Equal(new[] { "created True", "stored ok" }, Store(NewPath(), VisualStates.FreezedSingle, new StoreConfiguration(), gray));
             }
             finally

@@ -24,9 +24,9 @@ namespace Alsaren.Stubs.Servers
     {
         internal static readonly object Lock = new object();
         internal static readonly List<CloudTerminal> Terminals = new List<CloudTerminal>();
-        private static readonly HashSet<string> _terminalNames = new HashSet<string>();
-        private static readonly List<string[]> _students = new List<string[]>();
-        private static readonly List<KeyValuePair<string, byte[]>> _reports = new List<KeyValuePair<string, byte[]>>();
+        private static readonly HashSet<string> TerminalNames = new HashSet<string>();
+        private static readonly List<string[]> Students = new List<string[]>();
+        private static readonly List<KeyValuePair<string, byte[]>> Reports = new List<KeyValuePair<string, byte[]>>();
         private static Func<string, string, bool> _accept;
         private static ProgressDetailType _lastDetail;
 
@@ -77,9 +77,9 @@ namespace Alsaren.Stubs.Servers
                 ForceDisconnects = SpeedTests = 0;
                 LiveState = LiveStates.Idle;
                 Terminals.Clear();
-                _terminalNames.Clear();
-                _students.Clear();
-                _reports.Clear();
+                TerminalNames.Clear();
+                Students.Clear();
+                Reports.Clear();
                 Organizations.Clear();
                 Packages.Clear();
                 WorkOrders.Clear();
@@ -107,7 +107,7 @@ namespace Alsaren.Stubs.Servers
         {
             lock (Lock)
             {
-                _reports.Add(new KeyValuePair<string, byte[]>(patientId, image));
+                Reports.Add(new KeyValuePair<string, byte[]>(patientId, image));
             }
         }
 
@@ -115,7 +115,7 @@ namespace Alsaren.Stubs.Servers
         {
             lock (Lock)
             {
-                _students.Add(new[] { account, password, name, id });
+                Students.Add(new[] { account, password, name, id });
             }
         }
 
@@ -209,7 +209,7 @@ namespace Alsaren.Stubs.Servers
         {
             lock (Lock)
             {
-                return name != null && _terminalNames.Contains(name);
+                return name != null && TerminalNames.Contains(name);
             }
         }
 
@@ -218,7 +218,7 @@ namespace Alsaren.Stubs.Servers
             lock (Lock)
             {
                 Terminals.Add(terminal);
-                _terminalNames.Add(terminal.TerminalName);
+                TerminalNames.Add(terminal.TerminalName);
             }
         }
 
@@ -234,7 +234,7 @@ namespace Alsaren.Stubs.Servers
         {
             lock (Lock)
             {
-                return _reports.Where(r => r.Key == patientId).Select(r => r.Value).ToList();
+                return Reports.Where(r => r.Key == patientId).Select(r => r.Value).ToList();
             }
         }
 
@@ -242,7 +242,7 @@ namespace Alsaren.Stubs.Servers
         {
             lock (Lock)
             {
-                return _students.FirstOrDefault(s => !string.IsNullOrEmpty(account) && s[0] == account);
+                return Students.FirstOrDefault(s => !string.IsNullOrEmpty(account) && s[0] == account);
             }
         }
 

@@ -49,22 +49,22 @@ namespace Alsaren.IUS.Common.Log
 
     public static class Logger
     {
-        private static readonly List<ILogEngine> _engines = new List<ILogEngine>();
+        private static readonly List<ILogEngine> Engines = new List<ILogEngine>();
 
         public static void RegisterEngine(ILogEngine engine)
         {
-            lock (_engines)
+            lock (Engines)
             {
-                _engines.Add(engine);
+                Engines.Add(engine);
             }
         }
 
         public static void WriteLine(string format, params object[] args)
         {
             var message = args == null || args.Length == 0 ? format : string.Format(format, args);
-            lock (_engines)
+            lock (Engines)
             {
-                _engines.ForEach(e => e.Write(message));
+                Engines.ForEach(e => e.Write(message));
             }
         }
     }

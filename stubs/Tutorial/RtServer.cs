@@ -24,11 +24,11 @@ namespace Alsaren.Stubs.Servers
 
     public static class RtServer
     {
-        private static readonly Dictionary<string, string> _accounts = new Dictionary<string, string>();
-        private static readonly Dictionary<string, SDKTeachingTerminal> _sessions = new Dictionary<string, SDKTeachingTerminal>();
-        private static readonly Dictionary<string, SDKTeachingTerminal> _students = new Dictionary<string, SDKTeachingTerminal>();
-        private static readonly HashSet<string> _rights = new HashSet<string>();
-        private static readonly List<RtServerUpload> _uploads = new List<RtServerUpload>();
+        private static readonly Dictionary<string, string> Accounts = new Dictionary<string, string>();
+        private static readonly Dictionary<string, SDKTeachingTerminal> Sessions = new Dictionary<string, SDKTeachingTerminal>();
+        private static readonly Dictionary<string, SDKTeachingTerminal> Students = new Dictionary<string, SDKTeachingTerminal>();
+        private static readonly HashSet<string> Rights = new HashSet<string>();
+        private static readonly List<RtServerUpload> ReceivedUploads = new List<RtServerUpload>();
         private static int _port;
 
         public static bool FailUploads { get; set; }
@@ -36,7 +36,7 @@ namespace Alsaren.Stubs.Servers
         public static RtServerUpload[] Uploads
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            get { return _uploads.ToArray(); }
+            get { return ReceivedUploads.ToArray(); }
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -55,22 +55,22 @@ namespace Alsaren.Stubs.Servers
         public static void Reset()
         {
             Stop();
-            _accounts.Clear();
-            _rights.Clear();
-            _uploads.Clear();
+            Accounts.Clear();
+            Rights.Clear();
+            ReceivedUploads.Clear();
             FailUploads = false;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AddTerminalAccount(string account, string password)
         {
-            _accounts[account] = password;
+            Accounts[account] = password;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AllowCourseData(string studentId, string organId)
         {
-            _rights.Add(studentId + "\n" + organId);
+            Rights.Add(studentId + "\n" + organId);
         }
 
         public static void DenyConnection()
@@ -98,11 +98,11 @@ namespace Alsaren.Stubs.Servers
             {
                 return SDKLoginResult.Failed;
             }
-            if (_sessions.ContainsKey(account))
+            if (Sessions.ContainsKey(account))
             {
                 return SDKLoginResult.Terminal_AlreadyLogined;
             }
-            _sessions[account] = terminal;
+            Sessions[account] = terminal;
             return SDKLoginResult.Success;
         }
 
@@ -114,7 +114,7 @@ namespace Alsaren.Stubs.Servers
                 return SDKLoginResult.Failed;
             }
             SDKTeachingTerminal terminal;
-            if (_sessions.TryGetValue(account, out terminal))
+            if (Sessions.TryGetValue(account, out terminal))
             {
                 Drop(terminal);
             }
@@ -124,38 +124,38 @@ namespace Alsaren.Stubs.Servers
         [MethodImpl(MethodImplOptions.Synchronized)]
         internal static bool IsLoggedIn(SDKTeachingTerminal terminal)
         {
-            return _sessions.ContainsValue(terminal);
+            return Sessions.ContainsValue(terminal);
         }
 
         // Any student password is accepted; a terminal holds one student at a time.
         [MethodImpl(MethodImplOptions.Synchronized)]
         internal static SDKLoginResult StudentLogin(SDKTeachingTerminal terminal, string studentId)
         {
-            if (_students.ContainsKey(studentId))
+            if (Students.ContainsKey(studentId))
             {
                 return SDKLoginResult.Student_AlreadyLogined;
             }
             StudentLogOff(terminal);
-            _students[studentId] = terminal;
+            Students[studentId] = terminal;
             return SDKLoginResult.Success;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         internal static bool StudentLogOff(SDKTeachingTerminal terminal)
         {
-            return _students.Where(x => x.Value == terminal).Select(x => x.Key).ToList().Count(x => _students.Remove(x)) > 0;
+            return Students.Where(x => x.Value == terminal).Select(x => x.Key).ToList().Count(x => Students.Remove(x)) > 0;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         internal static bool IsAllowed(string studentId, string organId)
         {
-            return _rights.Contains(studentId + "\n" + organId);
+            return Rights.Contains(studentId + "\n" + organId);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         internal static void Drop(SDKTeachingTerminal terminal)
         {
-            _sessions.Where(x => x.Value == terminal).Select(x => x.Key).ToList().ForEach(x => _sessions.Remove(x));
+            Sessions.Where(x => x.Value == terminal).Select(x => x.Key).ToList().ForEach(x => Sessions.Remove(x));
             StudentLogOff(terminal);
         }
 
@@ -179,21 +179,21 @@ namespace Alsaren.Stubs.Servers
             };
             File.Copy(dataPath, upload.DataPath);
             File.Copy(previewPath, upload.PreviewPath);
-            _uploads.Add(upload);
+            ReceivedUploads.Add(upload);
             return true;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         private static void EndSessions()
         {
-            _sessions.Clear();
-            _students.Clear();
+            Sessions.Clear();
+            Students.Clear();
         }
 
         private static bool IsValid(string account, string password)
         {
             string stored;
-            return account != null && _accounts.TryGetValue(account, out stored) && stored == password;
+            return account != null && Accounts.TryGetValue(account, out stored) && stored == password;
         }
     }
 }

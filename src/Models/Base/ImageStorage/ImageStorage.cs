@@ -43,10 +43,21 @@ namespace Alsaren.Models.Base.ImageStorage
         StoreDestinationEnum Destination { get; }
     }
 
+    public class StoreConfiguration : IStoreConfiguration
+    {
+        public StoreModeEnum StoreMode { get; set; }
+
+        public StoreDestinationEnum Destination { get; set; }
+    }
+
     /// <summary>
     /// A request to convert the stored frames, e.g. to gray.
     /// </summary>
     public interface IImageConverterFileInfo
+    {
+    }
+
+    public class ImageConverterFileInfo : IImageConverterFileInfo
     {
     }
 

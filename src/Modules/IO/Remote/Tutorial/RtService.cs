@@ -846,7 +846,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                     int.TryParse(portParameter.Value, out port);
 
                     SetConnection(hostParameter.Value, port, account, password);
-                    Enable = true;
+                    UpdateTutorialState();
                 }
                 catch (Exception ex)
                 {
