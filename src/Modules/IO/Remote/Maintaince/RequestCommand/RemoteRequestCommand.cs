@@ -208,13 +208,7 @@ namespace Alsaren.Modules.IO.Remote.Maintaince.RequestCommand
         public RequestPatchCommand(string patchName)
         {
             PatchName = patchName;
-            StartWork(() =>
-            {
-                if (!IsFinished)
-                {
-                    AfterSales.DownloadPatch(PatchName);
-                }
-            });
+            StartWork(() => AfterSales.DownloadPatch(PatchName));
         }
 
         public string PatchName { get; }
