@@ -312,7 +312,7 @@ namespace Alsaren.Tests
             var visual = (Visual)Env.Get<IProbeManager>().ScanImage.LiveVisual;
             visual.Freezed = true;
             visual.Freezed = false;
-            Assert.Equal(new[] { true, false }, shown);
+            Assert.Equal(new[] { false, true }, shown);
         }
 
         [Fact]

@@ -1490,7 +1490,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
                 }
 
                 // Alwayes push the result to status bar.
-                ServiceManager.MainDispatcher.BeginInvoke(VDispatcherPriority.Background, list => { _workOrderPatients.AddRange(list); SetDisplayStatus("CreateWorkOrderSuccessful"); }, patients);
+                ServiceManager.MainDispatcher.BeginInvoke(VDispatcherPriority.Background, list => { _workOrderPatients.AddRange(list); SetDisplayStatus("RequestWorkOrderSuccessful"); }, patients);
 
             }
             catch (ThreadAbortException ex)
@@ -2488,9 +2488,9 @@ namespace Alsaren.Modules.IO.Remote.vCloud
         {
             var probManager = ServiceManager.Instance.GetService<IProbeManager>();
 
-            // ShowLiving follows the IsFreezed flag of the live visual and is false when there is
-            // no live visual.
-            var showLiving = probManager.ScanImage.LiveVisual != null && probManager.ScanImage.LiveVisual.IsFreezed;
+            // ShowLiving is true while the live visual is not frozen and false when there is no
+            // live visual.
+            var showLiving = probManager.ScanImage.LiveVisual != null && !probManager.ScanImage.LiveVisual.IsFreezed;
 
             ShowLiving = showLiving;
             LiveIndicatorVisibilityChanged?.Invoke(this, showLiving);
