@@ -62,7 +62,7 @@ namespace Alsaren.Modules.IO.Remote.Maintaince
             {
                 // Assigning a different server logs "Disconnected" for the old engineer before
                 // "Connected" for the new one. The idle timer runs only while an engineer is
-                // attached.
+                // attached and no request is pending.
                 if (_customerServer != value)
                 {
                     if (_customerServer != null)
@@ -74,7 +74,8 @@ namespace Alsaren.Modules.IO.Remote.Maintaince
                     if (_customerServer != null)
                     {
                         AddRemoteLogWithName(_customerServer.Name, TranslateHelper.Translate("Connected"));
-                        _disconnectTimer.Start();
+                        if (_remoteCommand == null)
+                            _disconnectTimer.Start();
                     }
 
                     OnCustomerServerChanged();
