@@ -70,6 +70,7 @@ namespace Alsaren.Tests
             var events = Store(path, VisualStates.FreezedCine, new StoreConfiguration { StoreMode = StoreModeEnum.Cine }, new ExtraCommand());
 
             Assert.Equal(new[] { "created True", "stored ok" }, events);
+            Assert.Equal(0, ((ScanImageContainer)((VidStorage)_storage).RelayoutedCaptureSource).OpenSessions);
             using (var data = new AlsarenImageData(path))
             {
                 Assert.Equal(26, data.ImageCount);
@@ -156,8 +157,10 @@ namespace Alsaren.Tests
                 Assert.False(File.Exists(failedPath));
 
                 _visual.StoreSession = new StorageSession(25);
+                var openSessions = mainWindow.OpenSessions;
                 var cyclic = Store(NewPath(), VisualStates.Live, new StoreConfiguration { StoreMode = StoreModeEnum.CyclicScan }, new ExtraCommand { Commands = { { StoreParameterEnum.StorageCycle, new StoreCommand<bool>(true) } } });
                 Assert.Equal(new[] { "created True", "stored error" }, cyclic);
+                Assert.Equal(openSessions, mainWindow.OpenSessions);
 
                 var gray = new ExtraCommand();
                 gray.Commands[StoreParameterEnum.ColorToGray] = new StoreCommand<IImageConverterFileInfo>(new ImageConverterFileInfo());

@@ -57,9 +57,17 @@ namespace Alsaren.Stubs.Renderer
 
         public bool Active { get; set; }
 
+        private int _openSessions;
+
+        /// <summary>
+        /// The capture sessions started and not yet disposed.
+        /// </summary>
+        public int OpenSessions => _openSessions;
+
         public IDisposable StartCaptureSession()
         {
-            return new Scope();
+            Interlocked.Increment(ref _openSessions);
+            return new Scope(() => Interlocked.Decrement(ref _openSessions));
         }
 
         public IDisposable CoerciveCaptureRegion(D3D9CaptureRegion region)
@@ -91,8 +99,16 @@ namespace Alsaren.Stubs.Renderer
 
         private class Scope : IDisposable
         {
+            private Action _onDispose;
+
+            public Scope(Action onDispose = null)
+            {
+                _onDispose = onDispose;
+            }
+
             public void Dispose()
             {
+                Interlocked.Exchange(ref _onDispose, null)?.Invoke();
             }
         }
     }

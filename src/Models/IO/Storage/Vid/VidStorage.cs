@@ -211,6 +211,8 @@ namespace Alsaren.Models.IO.Storage.Vid
                 //Capture session added for task blocking if RenderThread
                 if (Is3D || IsExport)
                 {
+                    // The session the base constructor opened is closed before it is replaced.
+                    CaptureSesstion?.Dispose();
                     CaptureSesstion = RelayoutedCaptureSource.StartCaptureSession();
                 }
                 Capture();
@@ -399,6 +401,8 @@ namespace Alsaren.Models.IO.Storage.Vid
                 //Capture session added for task blocking if RenderThread
                 if (Is3D || IsExport)
                 {
+                    // The session the base constructor opened is closed before it is replaced.
+                    CaptureSesstion?.Dispose();
                     CaptureSesstion = Owner.CaptureSource.StartCaptureSession();
                 }
                 var taskManager = TaskManagerFactory.Instance.GetTaskManager("ScreenCaptureTaskManager", ThreadPriority.Normal, 0u);
@@ -484,6 +488,9 @@ namespace Alsaren.Models.IO.Storage.Vid
                     {
                         Owner.ReplayController.Stop();
                     }
+                    // The timer ends with the capture, also when a frame failed before the
+                    // session closed.
+                    Stop();
                     // Disposed under the same lock Stop uses, and nulled so a later Stop skips the
                     // Release through the null check.
                     lock (_syncObject)
@@ -507,8 +514,8 @@ namespace Alsaren.Models.IO.Storage.Vid
 					Stop();
 					return;
 				}
-				// Null-checked as in Stop: a failed capture has already disposed and cleared the
-				// semaphore while the timer keeps ticking until the session closes.
+				// Null-checked as in Stop: a tick that was already running when a failed capture
+				// stopped the timer finds the semaphore disposed and cleared.
 				this._captureRequest?.Release();
 			}
 
