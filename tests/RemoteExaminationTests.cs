@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -10,6 +11,7 @@ using Alsaren.Modules.IO.Remote.Examination;
 using Alsaren.Modules.StatusInfoModule.Upload;
 using Alsaren.Stubs.Servers;
 using Alsaren.vCloud.Common.Vid2;
+using Alsaren.vCloud.Common.Vid2.Codec;
 using Xunit;
 
 namespace Alsaren.Tests
@@ -110,8 +112,10 @@ namespace Alsaren.Tests
             var path = Record();
             Assert.Equal(Path.Combine(StudentFolder, today + "005.vid"), path);
             Assert.Contains(path, Service.GetStudentRecords());
+            int recorded;
             using (var data = new AlsarenImageData(path))
             {
+                recorded = data.ImageCount;
                 Assert.True(data.ImageCount >= 5);
                 Assert.True(data.Probe.FrameRate > 3);
             }
@@ -136,6 +140,30 @@ namespace Alsaren.Tests
             Service.StopPlayer();
             Assert.Equal(1, closed);
 
+            // A slow listener gets each frame once and in order.
+            var stepped = Path.Combine(StudentFolder, today + "100.vid");
+            using (var data = new AlsarenImageData(stepped, OperationMode.Create))
+            {
+                foreach (var width in new[] { 10, 11, 12, 13, 14, 15 })
+                {
+                    using (var bitmap = new Bitmap(width, 4))
+                    {
+                        data.AddImage(new AlsarenImageEncoder(1, 1).Encode(bitmap));
+                    }
+                }
+                data.AddProbe(new AlsarenProbe("", AlsarenProbeType.NONE, new AlsarenApplication("", "", "", "", false), 200));
+            }
+            var widths = new List<int>();
+            EventHandler<CaptureData> slow = (s, e) => { lock (widths) widths.Add(e?.Width ?? 0); Thread.Sleep(15); };
+            Service.ScreenDatasReceived += slow;
+            Service.StartPlayer(stepped, ref hasCamera);
+            Assert.True(Env.WaitFor(() => widths.Count >= 7));
+            Thread.Sleep(200);
+            Service.StopPlayer();
+            Service.ScreenDatasReceived -= slow;
+            Assert.Equal(new[] { 10, 11, 12, 13, 14, 15, 10 }, widths.Take(7).ToArray());
+            File.Delete(stepped);
+
             var deleted = 0;
             var changes = 0;
             Service.SelectedImageDeleted += (s, e) => deleted++;
@@ -146,9 +174,33 @@ namespace Alsaren.Tests
             Assert.Equal(1, deleted);
             Assert.Equal(1, changes);
 
+            // A recording whose file cannot be made ends with no file and leaves the recorder free.
+            File.Delete(Path.Combine(StudentFolder, today + "004.vid"));
+            Directory.Delete(StudentFolder, true);
+            string ended = null;
+            EventHandler<string> finished = (s, e) => ended = e;
+            Service.RecordManager.EncodeFinished += finished;
+            Assert.True(Service.RecordManager.StartRecord());
+            Assert.True(Env.WaitFor(() => ended != null));
+            Assert.Equal(string.Empty, ended);
+            Assert.False(Service.RecordManager.IsRecording);
+
+            // Logging off during a recording still writes the frames queued for encoding.
+            Directory.CreateDirectory(StudentFolder);
+            ended = null;
+            Assert.True(Service.RecordManager.StartRecord());
+            Thread.Sleep(1200);
+            Service.StudentLogOff();
+            Assert.True(Env.WaitFor(() => ended != null, 15000));
+            Service.RecordManager.EncodeFinished -= finished;
+            using (var data = new AlsarenImageData(ended))
+            {
+                Assert.True(data.ImageCount >= recorded * 0.8, data.ImageCount + " of " + recorded);
+            }
+            File.Delete(ended);
+
             Service.UpdateCameraSetting(false, CameraQuality.High);
             Assert.Empty(Service.GetPreviewImages(path));
-            File.Delete(Path.Combine(StudentFolder, today + "004.vid"));
         }
 
         [Fact]

@@ -21,6 +21,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
         #region Private Fields
 
         private readonly object _currentBitmapLocker = new object();
+        private readonly object _cameraLocker = new object();
         private VideoCaptureDevice? _videoSource;
         private Bitmap? _currentBitmap;
         private Rectangle _rect;
@@ -159,28 +160,36 @@ namespace Alsaren.Modules.IO.Remote.Examination
 
         private void StartCaptureCamera()
         {
-            if (IsCapturing == false && _videoSource != null)
+            // The detect timer and a settings change can start or stop the camera at the same
+            // time; one lock keeps each check and its start or stop together.
+            lock (_cameraLocker)
             {
-                _count = 0;
-                CaptureImages.Clear();
-                IsCapturing = true;
-                _videoSource.NewFrame += OnNewFrame;
+                if (IsCapturing == false && _videoSource != null)
+                {
+                    _count = 0;
+                    CaptureImages.Clear();
+                    IsCapturing = true;
+                    _videoSource.NewFrame += OnNewFrame;
 
-                _videoSource.Start();
-                Logger.ForceWriteLine("Start Camera Capture");
+                    _videoSource.Start();
+                    Logger.ForceWriteLine("Start Camera Capture");
+                }
             }
         }
 
         private void StopCaptureCamera()
         {
-            if (IsCapturing && _videoSource != null)
+            lock (_cameraLocker)
             {
-                _videoSource.NewFrame -= OnNewFrame;
-                _videoSource.SignalToStop();
-                _videoSource.WaitForStop();
-                _videoSource = null;
-                IsCapturing = false;
-                Logger.ForceWriteLine("Stop Camera Capture");
+                if (IsCapturing && _videoSource != null)
+                {
+                    _videoSource.NewFrame -= OnNewFrame;
+                    _videoSource.SignalToStop();
+                    _videoSource.WaitForStop();
+                    _videoSource = null;
+                    IsCapturing = false;
+                    Logger.ForceWriteLine("Stop Camera Capture");
+                }
             }
         }
 

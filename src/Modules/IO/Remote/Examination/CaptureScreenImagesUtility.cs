@@ -81,11 +81,13 @@ namespace Alsaren.Modules.IO.Remote.Examination
             Bitmap? bitmap = null;
             try
             {
-                bitmap = new Bitmap(_currentWidth, _currentHeight, PixelFormat.Format32bppRgb);
-                data = bitmap.LockBits(new Rectangle(0, 0, _currentWidth, _currentHeight),
-                   ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+                // The bitmap is made under the same lock as the copy, so a resized capture cannot
+                // change the size in between.
                 lock (_currentBitmapLocker)
                 {
+                    bitmap = new Bitmap(_currentWidth, _currentHeight, PixelFormat.Format32bppRgb);
+                    data = bitmap.LockBits(new Rectangle(0, 0, _currentWidth, _currentHeight),
+                       ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
                     Marshal.Copy(_currentImageArray, 0, data.Scan0, _currentImageArray.Length);
                 }
 

@@ -161,10 +161,13 @@ namespace Alsaren.Modules.IO.Remote.Examination
                     return;
                 }
 
-                // Listeners are told before capture is torn down, and the recording is stopped
-                // before its capture utilities are disposed.
+                // Listeners are told before capture is torn down, and the recording is stopped and
+                // its queued frames encoded before its capture utilities are disposed.
                 CaptureUninited?.Invoke(this, EventArgs.Empty);
-                StopRecord();
+                if (StopRecord())
+                {
+                    _encodeManualResetEvent.WaitOne();
+                }
                 UninitScreenCapture();
                 UnInitCamera();
                 _hasInit = false;
@@ -216,11 +219,12 @@ namespace Alsaren.Modules.IO.Remote.Examination
 
             var stopwatch = new Stopwatch();
             _tokenSource = new CancellationTokenSource();
+            var token = _tokenSource.Token;
             Task.Run(() =>
             {
-                // The loop reads the field rather than a captured token, so it checks whichever
-                // source is current at the time.
-                while (!_tokenSource.IsCancellationRequested)
+                // The loop checks its own recording's token, so a later recording's source does
+                // not keep it running.
+                while (!token.IsCancellationRequested)
                 {
                     stopwatch.Restart();
                     try
@@ -257,7 +261,21 @@ namespace Alsaren.Modules.IO.Remote.Examination
                     // Set here rather than in StartRecord, so for a short moment after StartRecord
                     // returns, a second StartRecord call still sees _isEncoding as false.
                     _isEncoding = true;
-                    InitImageData();
+                    try
+                    {
+                        InitImageData();
+                    }
+                    catch (Exception ex)
+                    {
+                        // With no file to write, the recording stops and ends as one with no
+                        // file.
+                        Logger.WriteLineError($"Init image data error:{ex}");
+                        StopRecord();
+                        _encodeManualResetEvent.Set();
+                        _isEncoding = false;
+                        EncodeFinished?.Invoke(this, string.Empty);
+                        return;
+                    }
                     while (!_encodeManualResetEvent.WaitOne(10))
                     {
                         try
@@ -319,19 +337,24 @@ namespace Alsaren.Modules.IO.Remote.Examination
                                 AddNormalImages(_screenCapture.CaptureImages, _screenEncoder,image => _alsarenImageData.AddImage(image));
                             }
 
-                            if (_isCameraEnable && _cameraCapture != null && _cameraCapture.IsCapturing)
+                            // Queued camera frames are written also after the camera was switched
+                            // off, so the finish condition above can be met.
+                            if (_cameraCapture != null && _cameraCapture.CaptureImages.Count > 0)
                             {
                                 AddNormalImages(_cameraCapture.CaptureImages, _cameraEncoder, image => _cameraExtendedData.AddImage(image));
                             }
                         }
                         catch (Exception ex)
                         {
-                            // On an error the loop does not exit: it keeps polling, and
-                            // EncodeFinished can be raised again for each later failure and once
-                            // more when the normal finish is reached.
-                            EncodeFinished?.Invoke(this, string.Empty);
-                            _currentRecordFilePath = string.Empty;
-                            _isEncoding = false;
+                            // An error while frames remain is only logged and the loop goes on.
+                            // An error in finishing the file ends the loop, as the finish signal is
+                            // already set, and is reported as a recording with no file.
+                            if (_encodeManualResetEvent.WaitOne(0))
+                            {
+                                EncodeFinished?.Invoke(this, string.Empty);
+                                _currentRecordFilePath = string.Empty;
+                                _isEncoding = false;
+                            }
                             Logger.WriteLineError($"Encode image error:{ex}");
                         }
                     }

@@ -127,6 +127,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
                     }
                     catch (Exception ex)
                     {
+                        Logger.WriteLineError("Remove capture error:{0}", ex);
                     }
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing.Imaging;
+using System.Threading;
 using Alsaren.vCloud.Common.Vid2;
 using Alsaren.vCloud.Common.Vid2.Codec;
 using Alsaren.Infrastructure.Extensions;
@@ -25,6 +26,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
         private readonly AlsarenImageDecoder _screenDecoder;
         private readonly AlsarenImageDecoder _cameraDecoder;
         private int _currentIndex;
+        private int _ticking;
         private readonly int _screenImageCount;
         private bool _disposed;
         public bool HasCameraData => _cameraExtendedData != null;
@@ -58,6 +60,12 @@ namespace Alsaren.Modules.IO.Remote.Examination
         /// </summary>
         private void OnElapsed(object sender, ElapsedEventArgs e)
         {
+            // A tick that comes while the previous one still runs is skipped, so frames play once
+            // each and in order.
+            if (Interlocked.Exchange(ref _ticking, 1) == 1)
+            {
+                return;
+            }
             // Once the index passes the last screen frame, it wraps to 0 and the timer stops. This
             // tick still decodes frame 0, so listeners end on the first frame.
             if (_currentIndex > _screenImageCount - 1)
@@ -70,6 +78,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
             // count bounds it.
             DecodeCameraImages(_currentIndex);
             _currentIndex++;
+            Interlocked.Exchange(ref _ticking, 0);
         }
 
         /// <summary>
@@ -104,8 +113,8 @@ namespace Alsaren.Modules.IO.Remote.Examination
                 if (bitmap != null && data != null)
                 {
                     bitmap.UnlockBits(data);
-                    bitmap.Dispose();
                 }
+                bitmap?.Dispose();
             }
             
         }
@@ -143,8 +152,8 @@ namespace Alsaren.Modules.IO.Remote.Examination
                 if (bitmap != null && data != null)
                 {
                     bitmap.UnlockBits(data);
-                    bitmap.Dispose();
                 }
+                bitmap?.Dispose();
             }
         }
 
