@@ -1,8 +1,10 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Interfaces;
 using Alsaren.Mode.Interfaces.Tutorials;
@@ -238,6 +240,9 @@ namespace Alsaren.Tests
 
             RtServer.Stop();
             Assert.True(Env.WaitFor(() => Messages.Messages.LastOrDefault() == "Warning: CreateTeachingTerminalFailed", 8000));
+            var warnings = Messages.Messages.Count(m => m == "Warning: CreateTeachingTerminalFailed");
+            Thread.Sleep(7500);
+            Assert.Equal(warnings, Messages.Messages.Count(m => m == "Warning: CreateTeachingTerminalFailed"));
             Service.Enable = false;
             Assert.Equal(UploadFileStatus.Failed, provider.Files.Single(f => f.FailedPath == queued[0]).Status);
             UploadStatusManager.Instance.Remove(provider.Files.Single(f => f.FailedPath == queued[0]));
@@ -257,8 +262,19 @@ namespace Alsaren.Tests
             };
             var info = new UploadInfo { ExamId = "E", WorkOrderId = "W", AccessionNumber = "A1", Application = "app", ApplicationId = "id", TerminalRecordId = "T", ClipImageId = "C", DataType = VidType.Video, PatientInfo = patient };
 
-            RtUploadInfoUtility.Save(info, path);
-            var loaded = RtUploadInfoUtility.Load(path);
+            // Saved and loaded where dates put the day first and decimals take a comma.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            UploadInfo loaded;
+            try
+            {
+                RtUploadInfoUtility.Save(info, path);
+                loaded = RtUploadInfoUtility.Load(path);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Assert.Equal(new[] { "E", "W", "A1", "app", "id", "T", "C" }, new[] { loaded.ExamId, loaded.WorkOrderId, loaded.AccessionNumber, loaded.Application, loaded.ApplicationId, loaded.TerminalRecordId, loaded.ClipImageId });
             Assert.Equal(VidType.Video, loaded.DataType);

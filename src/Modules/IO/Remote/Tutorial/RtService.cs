@@ -212,9 +212,12 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                 var endTime = DateTime.Now + TimeSpan.FromSeconds(1);
 
                 //Create teachingTerminal for next step(Save Image) to store.
-                if (_teachingTerminal == null)
+                lock (_terminalLocker)
                 {
-                    _teachingTerminal = CreateTeachingTerminal();
+                    if (_teachingTerminal == null)
+                    {
+                        _teachingTerminal = CreateTeachingTerminal();
+                    }
                 }
 
                 if (_teachingTerminal == null)
@@ -434,7 +437,11 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                 _rtPort = port;
                 _rtAccount = account;
                 _rtPassword = password;
-                StartUpload();
+                // A disabled service only keeps the values; enabling it starts the upload.
+                if (_enable)
+                {
+                    StartUpload();
+                }
             }
         }
 
@@ -565,9 +572,10 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
 
         private SDKTeachingTerminal CreateTeachingTerminal()
         {
+            SDKTeachingTerminal terminalTmp = null;
             try
             {
-                SDKTeachingTerminal terminalTmp = new SDKTeachingTerminal();
+                terminalTmp = new SDKTeachingTerminal();
 
                 StringParameter rtHostTmp = _systemSettingService.Parameters.TryGetItem("RtHost") as StringParameter;
                 if (rtHostTmp != null)
@@ -634,7 +642,8 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                 Logger.WriteLineError("Create TeachingTerminal error:{0}", ex);
             }
             // Null means connecting or logging in failed. Callers treat null as the terminal being
-            // unavailable.
+            // unavailable; the terminal made for the try is released.
+            terminalTmp?.Dispose();
             return null;
         }
 
@@ -723,6 +732,8 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
             // This is set again in case the thread was aborted or never ran, so the event always
             // ends up signalled after a stop.
             _stopEvent.Set();
+            // A terminal the thread made again before it stopped is released too.
+            ReleaseTeachingTerminal();
             Logger.ForceWriteLine("Releasing RtUploadBuffer by stop...");
             // Anything still queued or uploading is reported as failed. The .rd files stay on disk
             // and are queued again on the next start.
@@ -754,6 +765,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
         private readonly RemoteTeachingUploaderStatusManager _rtUploadStatusManager = new RemoteTeachingUploaderStatusManager();
         private readonly RemoteTeachingUploaderManager _uploaderManager = new RemoteTeachingUploaderManager();
         private SDKTeachingTerminal _teachingTerminal;
+        private readonly object _terminalLocker = new object();
         private string _studentId;
         private string _organId;
         private string _organCategoryId;
@@ -864,6 +876,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
 
         private uint RtUpload(object obj)
         {
+            var failureShown = false;
             // The loop polls the queue once a second. Setting _waitEvent from StopUpload ends the
             // loop within one wait.
             while (!_waitEvent.WaitOne(1000))
@@ -887,9 +900,13 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                             // tried, so FailAll below covers them all.
                             _rtUploadStatusManager.Waiting(filePathWithoutExtension);
                         }
-                        if (_teachingTerminal == null)
+                        // The store check may create the terminal at the same time.
+                        lock (_terminalLocker)
                         {
-                            _teachingTerminal = CreateTeachingTerminal();
+                            if (_teachingTerminal == null)
+                            {
+                                _teachingTerminal = CreateTeachingTerminal();
+                            }
                         }
                         
                         // With no connected terminal, every file in this folder is failed and left
@@ -898,13 +915,19 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                         {
                             _uploaderManager.DisableAllUploaders();
                             _rtUploadStatusManager.FailAll();
-                            ServiceManager.MainDispatcher.Invoke<string>(ShowMessage, "CreateTeachingTerminalFailed");
+                            // The warning is shown once until a terminal connects again.
+                            if (!failureShown)
+                            {
+                                failureShown = true;
+                                ServiceManager.MainDispatcher.Invoke<string>(ShowMessage, "CreateTeachingTerminalFailed");
+                            }
                             // The 5-second back-off waits on the same event, so a stop still ends
                             // it early.
                             _waitEvent.WaitOne(5000); 
                         }
                         else
                         {
+                            failureShown = false;
                             foreach (string filePathWithoutExtension in filePaths)
                             {
                                 var fileInfoFilePath = filePathWithoutExtension + ".xml";

@@ -103,8 +103,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                     {
                         XmlElement xmlBirthDay = xmlDoc.CreateElement("Birthday");
                         // Invariant culture keeps the date text independent of the machine's
-                        // locale. Load parses it with DateTime.Parse under the current culture, so
-                        // a reader with a different day and month order can misread it or throw.
+                        // locale. Load parses it with the invariant culture too.
                         xmlBirthDay.InnerText = birthDay.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                         xmlPatientInfo.AppendChild(xmlBirthDay);
                     }
@@ -120,9 +119,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                     {
                         XmlElement xmlWeight = xmlDoc.CreateElement("Weight");
                         // Written as a double with invariant culture, so the decimal separator is
-                        // always '.'. Load uses float.Parse under the current culture, so on a
-                        // locale that uses ',' as the decimal separator the value is read
-                        // differently or Load throws.
+                        // always '.'. Load parses it with the invariant culture too.
                         xmlWeight.InnerText = ((double)weight.Value).ToString(System.Globalization.CultureInfo.InvariantCulture);
                         xmlPatientInfo.AppendChild(xmlWeight);
                     }
@@ -397,7 +394,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                                 {
                                     // Unlike the top-level fields, patient fields use Parse, so
                                     // malformed text throws and takes Load into its catch block.
-                                    patientInfo.Birthday = DateTime.Parse(xmlBirthday.InnerText);
+                                    patientInfo.Birthday = DateTime.Parse(xmlBirthday.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                 }
                                 var xmlIsMale = xmlPatientInfo.SelectSingleNode("IsMale");
                                 if (xmlIsMale != null)
@@ -407,12 +404,12 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                                 var xmlWeight = xmlPatientInfo.SelectSingleNode("Weight");
                                 if (xmlWeight != null)
                                 {
-                                    patientInfo.Weight = float.Parse(xmlWeight.InnerText);
+                                    patientInfo.Weight = float.Parse(xmlWeight.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                 }
                                 var xmlHeight = xmlPatientInfo.SelectSingleNode("Height");
                                 if (xmlHeight != null)
                                 {
-                                    patientInfo.Height = float.Parse(xmlHeight.InnerText);
+                                    patientInfo.Height = float.Parse(xmlHeight.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                 }
 
                                 var xmlObInfo = xmlPatientInfo.SelectSingleNode("PatientObInfo");
@@ -422,12 +419,12 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                                     var xmlBBT = xmlObInfo.SelectSingleNode("BBT");
                                     if (xmlBBT != null)
                                     {
-                                        patientInfo.PatientObInfo.BBT = DateTime.Parse(xmlBBT.InnerText);
+                                        patientInfo.PatientObInfo.BBT = DateTime.Parse(xmlBBT.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                     }
                                     var xmlEstimateDueDate = xmlObInfo.SelectSingleNode("EstimateDueDate");
                                     if (xmlEstimateDueDate != null)
                                     {
-                                        patientInfo.PatientObInfo.EstimateDueDate = DateTime.Parse(xmlEstimateDueDate.InnerText);
+                                        patientInfo.PatientObInfo.EstimateDueDate = DateTime.Parse(xmlEstimateDueDate.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                     }
                                     var xmlFetusNumber = xmlObInfo.SelectSingleNode("FetusNumber");
                                     if (xmlFetusNumber != null)
@@ -462,7 +459,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                                     var xmlLMP = xmlObInfo.SelectSingleNode("LMP");
                                     if (xmlLMP != null)
                                     {
-                                        patientInfo.PatientObInfo.LMP = DateTime.Parse(xmlLMP.InnerText);
+                                        patientInfo.PatientObInfo.LMP = DateTime.Parse(xmlLMP.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                     }
                                     var xmlPara = xmlObInfo.SelectSingleNode("Para");
                                     if (xmlPara != null)
@@ -478,12 +475,12 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                                     var xmlPSA = xmlPatientUrInfo.SelectSingleNode("PSA");
                                     if (xmlPSA != null)
                                     {
-                                        patientInfo.PatientUrInfo.PSA = float.Parse(xmlPSA.InnerText);
+                                        patientInfo.PatientUrInfo.PSA = float.Parse(xmlPSA.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                     }
                                     var xmlPPSACoefficient = xmlPatientUrInfo.SelectSingleNode("PPSACoefficient");
                                     if (xmlPPSACoefficient != null)
                                     {
-                                        patientInfo.PatientUrInfo.PPSACoefficient = float.Parse(xmlPPSACoefficient.InnerText);
+                                        patientInfo.PatientUrInfo.PPSACoefficient = float.Parse(xmlPPSACoefficient.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                     }
                                 }
 
@@ -509,7 +506,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                                     var xmlLMP = xmlPatientGynInfo.SelectSingleNode("LMP");
                                     if (xmlLMP != null)
                                     {
-                                        patientInfo.PatientGynInfo.LMP = DateTime.Parse(xmlLMP.InnerText);
+                                        patientInfo.PatientGynInfo.LMP = DateTime.Parse(xmlLMP.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                     }
                                     var xmlPara = xmlPatientGynInfo.SelectSingleNode("Para");
                                     if (xmlPara != null)
