@@ -98,7 +98,7 @@ namespace Alsaren.Models.IO.Storage.Vid {
         /// <summary>
         /// Indicators without a mapping fall back to B. Only an explicit UNDEFINED stays UNDEFINED.
         /// </summary>
-        private static AlsarenAreaIndicator GetAlsarenAlsarenAreaIndicator(Tissue3DArea area) {
+        private static AlsarenAreaIndicator GetAlsarenAreaIndicator(Tissue3DArea area) {
             switch (area.Indicator) {
                 case VisualAreaIndicator.MPR_A:
                     return AlsarenAreaIndicator.MPR_A;
@@ -258,7 +258,7 @@ namespace Alsaren.Models.IO.Storage.Vid {
             var width = area.Bounds.Width;
             var height = area.Bounds.Height;
             var cmPerPixel = area.CmPerPixel;
-            var indicator = GetAlsarenAlsarenAreaIndicator(area);
+            var indicator = GetAlsarenAreaIndicator(area);
             // The third argument is always the origin (0, 0).
             return new AlsarenTissue3DArea(new AlsarenRect(x, y, width, height), cmPerPixel, new AlsarenPoint(0, 0), indicator);
         }

@@ -334,11 +334,11 @@ namespace Alsaren.Models.IO.Storage.Vid
                 var alsarenVisual = alsarenImage.Visuals.FirstOrDefault();
                 if (alsarenVisual != null)
                 {
-                    Alsaren2DVisual vin2DV;
-                    if ((vin2DV = alsarenVisual as Alsaren2DVisual) != null && vin2DV.PhysicalCoordinates.ContainsKey(AlsarenVisualAreaType.Ultrasound))
+                    Alsaren2DVisual alsaren2DVisual;
+                    if ((alsaren2DVisual = alsarenVisual as Alsaren2DVisual) != null && alsaren2DVisual.PhysicalCoordinates.ContainsKey(AlsarenVisualAreaType.Ultrasound))
                     {
                         AlsarenTissuePhysicalCoordinate tissuePhysical;
-                        if ((tissuePhysical = vin2DV.PhysicalCoordinates[AlsarenVisualAreaType.Ultrasound] as AlsarenTissuePhysicalCoordinate) != null)
+                        if ((tissuePhysical = alsaren2DVisual.PhysicalCoordinates[AlsarenVisualAreaType.Ultrasound] as AlsarenTissuePhysicalCoordinate) != null)
                         {
                             return !tissuePhysical.DepthEnd.Equals(0D);
                         }
