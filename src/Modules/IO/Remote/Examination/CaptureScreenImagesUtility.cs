@@ -52,7 +52,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
 
         private void OnCaptured(object sender, CaptureDataEventArgs e)
         {
-            if ((IntPtr)e.WindowHandle != _handle)
+            if (e.WindowHandle != _handle)
             {
                 return;
             }
@@ -72,7 +72,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
 
         public void AddImage()
         {
-            if ((_currentWidth == 0 || _currentHeight == 0))
+            if (_currentWidth == 0 || _currentHeight == 0)
             {
                 return;
             }

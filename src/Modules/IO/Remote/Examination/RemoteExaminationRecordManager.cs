@@ -25,7 +25,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
 
         private bool _isRecording;
         private bool _isEncoding;
-        private System.Diagnostics.Stopwatch _captureStopwatch = new System.Diagnostics.Stopwatch();
+        private Stopwatch _captureStopwatch = new Stopwatch();
         private ICaptureImagesUtility _screenCapture;
         private ICaptureImagesUtility _cameraCapture;
         private AlsarenImageData _alsarenImageData;
@@ -35,7 +35,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
         private string _currentRecordFilePath;
         private bool _hasInit;
 
-        private System.Threading.ManualResetEvent _encodeManualResetEvent = new System.Threading.ManualResetEvent(false);
+        private ManualResetEvent _encodeManualResetEvent = new ManualResetEvent(false);
         private readonly ITaskManager _taskManager;
         private CancellationTokenSource _tokenSource;
 
@@ -479,7 +479,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
         {
             // The names are sorted as strings, so 1000 sorts before 999. The last name is the
             // highest only while the sequence numbers stay at three digits.
-            var result = GetAllRecordFiles().Select(f => f.Name.Replace(f.Extension, string.Empty)).ToList().Where(f => f.StartsWith(pattern)).Select(f => f).ToList().OrderBy(f => f).ToList();
+            var result = GetAllRecordFiles().Select(f => f.Name.Replace(f.Extension, string.Empty)).Where(f => f.StartsWith(pattern)).OrderBy(f => f).ToList();
 
             if (result.Any())
             {

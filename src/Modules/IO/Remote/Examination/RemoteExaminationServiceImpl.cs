@@ -433,7 +433,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
         public Dictionary<int, byte[]> GetPreviewImages(string filePath)
         {
             Dictionary<int, byte[]> result = new Dictionary<int, byte[]>();
-            if (!System.IO.File.Exists(filePath))
+            if (!File.Exists(filePath))
             {
                 return result;
             }
@@ -489,7 +489,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(filePath) || !System.IO.File.Exists(filePath))
+                if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
                 {
                     throw new InvalidOperationException("No Record File exist,file path:" + filePath + "!");
                 }
@@ -681,9 +681,8 @@ namespace Alsaren.Modules.IO.Remote.Examination
             }
 
             DirectoryInfo workDir = new DirectoryInfo(workFolder);
-            var recordFiles = workDir.GetFiles("*.vid", SearchOption.TopDirectoryOnly).Select(f => f.FullName)
+            return workDir.GetFiles("*.vid", SearchOption.TopDirectoryOnly).Select(f => f.FullName)
                 .ToList();
-            return recordFiles;
         }
 
         public List<string> GetStudentRecords()
@@ -770,10 +769,10 @@ namespace Alsaren.Modules.IO.Remote.Examination
         /// </summary>
         private bool IsFileExpired(DateTime createTime)
         {
-            TimeSpan ts1 = new TimeSpan(DateTime.Now.Ticks);
-            TimeSpan ts2 = new TimeSpan(createTime.Ticks);
-            TimeSpan ts = ts1.Subtract(ts2);
-            if (ts.TotalHours >= 48)
+            TimeSpan now = new TimeSpan(DateTime.Now.Ticks);
+            TimeSpan created = new TimeSpan(createTime.Ticks);
+            TimeSpan age = now.Subtract(created);
+            if (age.TotalHours >= 48)
             {
                 return true;
             }

@@ -16,7 +16,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
     {
         #region vid 内容
         private AlsarenImageData _alsarenImageData;
-        private Alsaren.vCloud.Common.Vid2.AlsarenCameraExtendedData _cameraExtendedData;
+        private AlsarenCameraExtendedData _cameraExtendedData;
         #endregion
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Alsaren.Modules.IO.Remote.Examination
             _alsarenImageData = new AlsarenImageData(filePath);
             // Camera data is read from the file's extended data. It stays null when there is none,
             // which HasCameraData reports.
-            _cameraExtendedData = Alsaren.vCloud.Common.Vid2.AlsarenCameraExtendedData.FromBytes(_alsarenImageData.ExtendedData, filePath);
+            _cameraExtendedData = AlsarenCameraExtendedData.FromBytes(_alsarenImageData.ExtendedData, filePath);
             var frameRate = _alsarenImageData.Probe.FrameRate;
             _screenImageCount = _alsarenImageData.ImageCount;
             _playerTimer = new Timer();
