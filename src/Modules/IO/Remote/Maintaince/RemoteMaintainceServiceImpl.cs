@@ -18,8 +18,6 @@ using Alsaren.vCloud.Common.Terminal.AfterSaleses;
 using Alsaren.vCloud.Common.Terminal.AfterSaleses.Model;
 using Alsaren.Modules.IO.Remote.Maintaince.RequestCommand;
 
-using VInfrastructure = Alsaren.Infrastructure;
-
 namespace Alsaren.Modules.IO.Remote.Maintaince
 {
     /// <summary>
@@ -27,7 +25,7 @@ namespace Alsaren.Modules.IO.Remote.Maintaince
     /// tracks the connected engineer (CustomerServer) and the one request in flight
     /// (RemoteCommand), and it drops an idle session with a dispatcher timer.
     /// </summary>
-    public class RemoteMaintainceServiceImpl : IRemoteMaintainceService, VInfrastructure.Interfaces.IPostInitialize
+    public class RemoteMaintainceServiceImpl : IRemoteMaintainceService, IPostInitialize
     {
         private const string OsImageFile = @"C:\Windows\ALSAREN WES version.txt";
 
