@@ -175,41 +175,41 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                         // The obstetric block writes AB, Ectopic, Gravida, LMP and Para under the
                         // same element names as the gynecology block. They stay apart only because
                         // each set is nested under its own parent element.
-                        var GYNAB = obInfo.AB;
-                        if (GYNAB != null)
+                        var ab = obInfo.AB;
+                        if (ab != null)
                         {
                             XmlElement xmlAB = xmlDoc.CreateElement("AB");
-                            xmlAB.InnerText = GYNAB.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            xmlAB.InnerText = ab.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             xmlObInfo.AppendChild(xmlAB);
                         }
-                        var GYNEctopic = obInfo.Ectopic;
-                        if (GYNEctopic != null)
+                        var ectopic = obInfo.Ectopic;
+                        if (ectopic != null)
                         {
                             XmlElement xmlEctopic = xmlDoc.CreateElement("Ectopic");
                             // Ectopic is a string, so it is written as is and read back as is,
                             // with no parsing.
-                            xmlEctopic.InnerText = GYNEctopic;
+                            xmlEctopic.InnerText = ectopic;
                             xmlObInfo.AppendChild(xmlEctopic);
                         }
-                        var GYNGravida = obInfo.Gravida;
-                        if (GYNGravida != null)
+                        var gravida = obInfo.Gravida;
+                        if (gravida != null)
                         {
                             XmlElement xmlGravida = xmlDoc.CreateElement("Gravida");
-                            xmlGravida.InnerText = GYNGravida.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            xmlGravida.InnerText = gravida.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             xmlObInfo.AppendChild(xmlGravida);
                         }
-                        var GYNLMP = obInfo.LMP;
-                        if (GYNLMP != null)
+                        var lmp = obInfo.LMP;
+                        if (lmp != null)
                         {
                             XmlElement xmlLMP = xmlDoc.CreateElement("LMP");
-                            xmlLMP.InnerText = GYNLMP.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            xmlLMP.InnerText = lmp.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             xmlObInfo.AppendChild(xmlLMP);
                         }
-                        var GYNPara = obInfo.Para;
-                        if (GYNPara != null)
+                        var para = obInfo.Para;
+                        if (para != null)
                         {
                             XmlElement xmlPara = xmlDoc.CreateElement("Para");
-                            xmlPara.InnerText = GYNPara.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            xmlPara.InnerText = para.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             xmlObInfo.AppendChild(xmlPara);
                         }
 
@@ -243,39 +243,39 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                     {
                         var gynInfo = patientInfo.PatientGynInfo;
                         XmlElement xmlGynInfo = xmlDoc.CreateElement("PatientGynInfo");
-                        var AB = gynInfo.AB;
-                        if (AB != null)
+                        var ab = gynInfo.AB;
+                        if (ab != null)
                         {
                             XmlElement xmlAB = xmlDoc.CreateElement("AB");
-                            xmlAB.InnerText = AB.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            xmlAB.InnerText = ab.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             xmlGynInfo.AppendChild(xmlAB);
                         }
-                        var Ectopic = gynInfo.Ectopic;
-                        if (Ectopic != null)
+                        var ectopic = gynInfo.Ectopic;
+                        if (ectopic != null)
                         {
                             XmlElement xmlEctopic = xmlDoc.CreateElement("Ectopic");
-                            xmlEctopic.InnerText = Ectopic;
+                            xmlEctopic.InnerText = ectopic;
                             xmlGynInfo.AppendChild(xmlEctopic);
                         }
-                        var Gravida = gynInfo.Gravida;
-                        if (Gravida != null)
+                        var gravida = gynInfo.Gravida;
+                        if (gravida != null)
                         {
                             XmlElement xmlGravida = xmlDoc.CreateElement("Gravida");
-                            xmlGravida.InnerText = Gravida.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            xmlGravida.InnerText = gravida.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             xmlGynInfo.AppendChild(xmlGravida);
                         }
-                        var LMP = gynInfo.LMP;
-                        if (LMP != null)
+                        var lmp = gynInfo.LMP;
+                        if (lmp != null)
                         {
                             XmlElement xmlLMP = xmlDoc.CreateElement("LMP");
-                            xmlLMP.InnerText = LMP.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            xmlLMP.InnerText = lmp.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             xmlGynInfo.AppendChild(xmlLMP);
                         }
-                        var Para = gynInfo.Para;
-                        if (Para != null)
+                        var para = gynInfo.Para;
+                        if (para != null)
                         {
                             XmlElement xmlPara = xmlDoc.CreateElement("Para");
-                            xmlPara.InnerText = Para.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            xmlPara.InnerText = para.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                             xmlGynInfo.AppendChild(xmlPara);
                         }
 
