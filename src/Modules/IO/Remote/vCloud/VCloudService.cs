@@ -442,7 +442,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
 
             vCloudTerminalInitializer.Initialize(false);
 
-            System.IO.AlsarenDirectory.CreateDirectory(UploadFolder);
+            AlsarenDirectory.CreateDirectory(UploadFolder);
 
             WorkOrderPatients = _workOrderPatients.AsReadOnly();
             DiagnosisPackages = _diagnosisPackages.AsReadOnly();
@@ -460,7 +460,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
             var nonDongleMode = ResourceManager.GetValue<int>("Flyinsono", "NonDongleMode", 0);
             if (nonDongleMode == 1)
             {
-                string id = Alsaren.vCloud.Terminal.CpuInfo.MachineId;
+                string id = CpuInfo.MachineId;
 
                 if (!string.IsNullOrWhiteSpace(id))
                 {
@@ -1790,8 +1790,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
         /// </summary>
         protected RtmpPusher CreateRtmpPusher(Action<LiveStates> updateState)
         {
-            var pusher = new RtmpPusher(updateState);
-            return pusher;
+            return new RtmpPusher(updateState);
         }
 
         protected RtcPusher CreatePusher(uint roomId, string terminalId, string userSign, ResolutionMode mode, PushDataSourceType pushDataSourceType, Action<LiveStates> updateLiveState)
@@ -1799,9 +1798,7 @@ namespace Alsaren.Modules.IO.Remote.vCloud
             // The pusher gets the primary screen size captured in the constructor and the window
             // handle from SetMainWindowHandle; if that method was never called, the handle is
             // IntPtr.Zero.
-            var pusher = new RtcPusher(roomId, terminalId, userSign, _primaryScreenWidth, _primaryScreenHeight, mode, pushDataSourceType, updateLiveState, _videoOutputWindowHandle, StartLiveNotification, StopLiveNotification);
-
-            return pusher;
+            return new RtcPusher(roomId, terminalId, userSign, _primaryScreenWidth, _primaryScreenHeight, mode, pushDataSourceType, updateLiveState, _videoOutputWindowHandle, StartLiveNotification, StopLiveNotification);
         }
 
         public event EventHandler<bool> LiveIndicatorVisibilityChanged;
