@@ -212,13 +212,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                 var endTime = DateTime.Now + TimeSpan.FromSeconds(1);
 
                 //Create teachingTerminal for next step(Save Image) to store.
-                lock (_terminalLocker)
-                {
-                    if (_teachingTerminal == null)
-                    {
-                        _teachingTerminal = CreateTeachingTerminal();
-                    }
-                }
+                EnsureTeachingTerminal();
 
                 if (_teachingTerminal == null)
                 {
@@ -647,6 +641,21 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
             return null;
         }
 
+        /// <summary>
+        /// Creates the shared terminal when there is none. The store check and the upload thread
+        /// may both ask at the same time, so the check and the creation share one lock.
+        /// </summary>
+        private void EnsureTeachingTerminal()
+        {
+            lock (_terminalLocker)
+            {
+                if (_teachingTerminal == null)
+                {
+                    _teachingTerminal = CreateTeachingTerminal();
+                }
+            }
+        }
+
         private void TryExecuteLogoff()
         {
             try
@@ -900,14 +909,7 @@ namespace Alsaren.Modules.IO.Remote.Tutorial
                             // tried, so FailAll below covers them all.
                             _rtUploadStatusManager.Waiting(filePathWithoutExtension);
                         }
-                        // The store check may create the terminal at the same time.
-                        lock (_terminalLocker)
-                        {
-                            if (_teachingTerminal == null)
-                            {
-                                _teachingTerminal = CreateTeachingTerminal();
-                            }
-                        }
+                        EnsureTeachingTerminal();
                         
                         // With no connected terminal, every file in this folder is failed and left
                         // on disk to be retried on a later pass.
