@@ -91,6 +91,10 @@ namespace Alsaren.Modules.IO.Remote.Examination
                     Marshal.Copy(_currentImageArray, 0, data.Scan0, _currentImageArray.Length);
                 }
 
+                // The bits are unlocked before the bitmap is queued, as the encoder thread may take
+                // it at once; the finally block unlocks them only when the copy failed.
+                bitmap.UnlockBits(data);
+                data = null;
                 CaptureImages.AddImage(bitmap);
                 Interlocked.Increment(ref _currentImageCount);
             }
